@@ -1,0 +1,36 @@
+using System;
+using System.Windows;
+
+namespace TrackerView
+{
+    /// <summary>
+    /// Interaction logic for App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+		// Function in Startup event is used to handle args
+		private void Application_Startup(object sender, StartupEventArgs e)
+		{
+			// Create and show main window
+			MainWindow main = new MainWindow();
+			// The main window is assigned before OpenStartupFile runs, so the file is loaded
+			// before the window is shown.
+			this.MainWindow = main;
+
+			// Read parameters from command line - to open by double click (only .tdr, .sbk or .csv)
+			if (e.Args.Length == 1)
+			{
+				string FileName = e.Args[0];
+				// Only these extensions are opened, and the check is case-sensitive. Any other
+				// single argument is ignored.
+				if (FileName.EndsWith(".tdr") || FileName.EndsWith(".sbk") || FileName.EndsWith(".csv"))
+				{
+					main.OpenStartupFile(FileName);
+				}
+			}
+
+			main.Show();
+		}
+
+	}
+}
