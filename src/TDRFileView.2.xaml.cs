@@ -1,5 +1,4 @@
 using System;
-using ControlLibrary;
 using System.Windows;
 using System.Windows.Controls;
 using SciChart.Charting.Model.DataSeries;
@@ -9,15 +8,12 @@ using System.IO;
 using System.Windows.Shapes;
 using System.Windows.Media;
 using System.Windows.Resources;
-using WinUSBNet;
 using SciChart.Charting.Visuals.Annotations;
 using SciChart.Charting.Visuals.Axes;
 using SciChart.Charting.Visuals;
 using System.Windows.Controls.Primitives;
 using System.Configuration;
-using SciChart.Data.Numerics.PointResamplers;
 using SciChart.Data.Model;
-using SciChart.Data.Numerics;
 using System.Windows.Media.Imaging;
 using SciChart.Charting;
 using TrackerView.Properties;
@@ -27,11 +23,8 @@ using System.Drawing.Printing;
 using System.Xml.Schema;
 using static System.Windows.Media.Imaging.JpegBitmapEncoder;
 using static System.Windows.Media.Imaging.BmpBitmapEncoder;
-using static SciChart.Charting.ViewportManagers.DefaultViewportManager;
-using SciChart.Charting.ViewportManagers;
 using System.Printing;
 using SciChart.Charting.Visuals.RenderableSeries;
-using SciChart.Core.Utility;
 
 namespace TrackerView
 {

@@ -4,10 +4,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Xml.Serialization;
-using SciChart.Charting.ChartModifiers;
 using SciChart.Charting.Visuals.Annotations;
 using SciChart.Charting.Visuals.Axes;
-using SciChart.Charting.Visuals.Renderableseries;
 using SciChart.Data.Model;
 using TrackerView.Properties;
 
