@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Linq;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Microsoft.Win32;
 using TrackerView.Properties;
 using TrackerView.ViewModels;
 
@@ -30,6 +33,10 @@ namespace TrackerView
 
             documentsPane.DataContext = openDocuments;
             openDocuments.Documents.CollectionChanged += DocumentsChanged;
+            openDocuments.CanClose = askToSave;
+            updateSettingsMenu();
+            // The USB checker is a window that is never shown: it must not keep the program running.
+            Application.Current.ShutdownMode = ShutdownMode.OnMainWindowClose;
 
             addDocument(new TDRFileViewModel { Text = "Welcome", FilePath = FindResource("WelcomeText") as string });
 
@@ -112,6 +119,149 @@ namespace TrackerView
                     documentsTabs.SelectedItem = tab;
                 }
             }
+        }
+
+        private void OnOpen(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = "Trace files (*.tdr;*.sbk;*.csv)|*.tdr;*.sbk;*.csv|TDR files (*.tdr)|*.tdr|OTDR files (*.sbk;*.csv)|*.sbk;*.csv";
+            if (dialog.ShowDialog(this) == true)
+                openDocument(dialog.FileName);
+        }
+
+        private void OnSave(object sender, RoutedEventArgs e)
+        {
+            if (activeDocument != null)
+                save(activeDocument);
+        }
+
+        private void OnSaveAs(object sender, RoutedEventArgs e)
+        {
+            if (activeDocument != null)
+                saveAs(activeDocument);
+        }
+
+        private void OnExportCSV(object sender, RoutedEventArgs e)
+        {
+            DocumentViewModel document = activeDocument;
+            // A trace with no file yet is saved first: its CSV goes next to its file.
+            if (document == null || !hasTrace(document) || (document.FilePath == null || !File.Exists(document.FilePath)) && !saveAs(document))
+                return;
+            if (document is TDRFileViewModel tdr)
+                tdr.vm_TDRFile.exportCSV();
+            else
+                ((OTDRFileViewModel)document).vm_OTDRFile.exportCSV();
+        }
+
+        /// <summary>
+        /// Writes the document to its file; one with no file yet, or an OTDR trace opened from a
+        /// .csv, goes through Save As. Returns false when nothing was written.
+        /// </summary>
+        private bool save(DocumentViewModel document)
+        {
+            if (!hasTrace(document))
+                return false;
+            string extension = document is TDRFileViewModel ? ".tdr" : ".sbk";
+            if (document.FilePath == null || !File.Exists(document.FilePath) || Path.GetExtension(document.FilePath) != extension)
+                return saveAs(document);
+            writeFile(document, document.FilePath);
+            return true;
+        }
+
+        private bool saveAs(DocumentViewModel document)
+        {
+            if (!hasTrace(document))
+                return false;
+            SaveFileDialog dialog = new SaveFileDialog();
+            if (document is TDRFileViewModel)
+                dialog.Filter = "TDR files (*.tdr)|*.tdr";
+            else
+                dialog.Filter = "OTDR files (*.sbk)|*.sbk";
+            if (document.FilePath != null)
+                dialog.FileName = Path.GetFileNameWithoutExtension(document.FilePath);
+            if (dialog.ShowDialog(this) != true)
+                return false;
+            writeFile(document, dialog.FileName);
+            document.FilePath = dialog.FileName;
+            document.Text = Path.GetFileName(dialog.FileName);
+            return true;
+        }
+
+        // The welcome page, or a view that has not loaded its file, has nothing to write.
+        private static bool hasTrace(DocumentViewModel document)
+        {
+            return (document as TDRFileViewModel)?.vm_TDRFile != null || (document as OTDRFileViewModel)?.vm_OTDRFile != null;
+        }
+
+        private void writeFile(DocumentViewModel document, string path)
+        {
+            if (document is TDRFileViewModel tdr)
+            {
+                tdr.vm_TDRFile.filepath = path;
+                tdr.vm_TDRFile.saveFile();
+            }
+            else
+            {
+                ((OTDRFileViewModel)document).vm_OTDRFile.filepath = path;
+                ((OTDRFileViewModel)document).vm_OTDRFile.saveFile();
+            }
+            document.IsModified = false;
+        }
+
+        /// <summary>
+        /// Asked before a document closes: a modified one is saved, discarded or kept open.
+        /// </summary>
+        private bool askToSave(DocumentViewModel document)
+        {
+            if (!document.IsModified)
+                return true;
+            MessageBoxResult answer = MessageBox.Show(this, "Save the changes to " + document.Text + "?", Title,
+                                                      MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+            if (answer == MessageBoxResult.Yes)
+                return save(document);
+            return answer == MessageBoxResult.No;
+        }
+
+        private void OnExit(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
+        private void MainWindow_Closing(object sender, CancelEventArgs e)
+        {
+            foreach (DocumentViewModel document in openDocuments.Documents.ToList())
+            {
+                if (!openDocuments.Close(document))
+                {
+                    e.Cancel = true;
+                    return;
+                }
+            }
+        }
+
+        private void OnUnits(object sender, RoutedEventArgs e)
+        {
+            Settings.Default.Units = bool.Parse((string)((MenuItem)sender).Tag);
+            Settings.Default.Save();
+            updateSettingsMenu();
+        }
+
+        private void OnLanguage(object sender, RoutedEventArgs e)
+        {
+            int language = int.Parse((string)((MenuItem)sender).Tag);
+            // The views look strings up while the setting changes, so the dictionary comes first.
+            mergeLanguageDictionary(language);
+            Settings.Default.Language = language;
+            Settings.Default.Save();
+            updateSettingsMenu();
+        }
+
+        private void updateSettingsMenu()
+        {
+            FeetMenuItem.IsChecked = !Settings.Default.Units;
+            MetresMenuItem.IsChecked = Settings.Default.Units;
+            foreach (MenuItem item in LanguageMenu.Items)
+                item.IsChecked = (string)item.Tag == Settings.Default.Language.ToString();
         }
     }
 }

@@ -392,6 +392,8 @@ namespace TrackerView
                 printLayout.PageGrid.Width = 1400;
                 printLayout.PageGrid.Height = 762;
                 printLayout.PageGrid.UpdateLayout();
+                // The page lets go of the grid so that the host window can take it.
+                printLayout.Content = null;
                 PageGrid = printLayout.PageGrid;
                 
 
@@ -402,6 +404,7 @@ namespace TrackerView
                 printLayout.PageGrid.Width = 1400;
                 printLayout.PageGrid.Height = 762;
                 printLayout.PageGrid.UpdateLayout();
+                printLayout.Content = null;
                 PageGrid = printLayout.PageGrid;   
             }
 

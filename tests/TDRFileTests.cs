@@ -25,6 +25,14 @@ namespace TrackerView.Tests
             saved.VOP = 66.5;
             saved.Comments = "pair 3, north wall";
             saved.TimeDateStamp = "2026-12-14 10:00";
+            for (int e = 0; e < 2; e++)
+            {
+                IFD_Event ifd = new IFD_Event { pulse = e + 1, eventStartPosition = 1600 + e * 300 };
+                for (int i = 0; i < 126; i++)
+                    ifd.eventSamples[i] = 40000 + e * 100 + i;
+                saved.IFDEventList.Add(ifd);
+            }
+            saved.IFD_Event_Count = 2;
             saved.saveFile();
 
             TDRFile read = new TDRFile();
@@ -42,6 +50,80 @@ namespace TrackerView.Tests
             Assert.Equal(66.5, read.VOP);
             Assert.Equal("pair 3, north wall", read.Comments);
             Assert.Equal("T1234", read.SerialNumber);
+            Assert.Equal(2, read.IFD_Event_Count);
+            Assert.Equal(2, read.IFDEventList.Count);
+            for (int e = 0; e < 2; e++)
+            {
+                Assert.Equal(saved.IFDEventList[e].pulse, read.IFDEventList[e].pulse);
+                Assert.Equal(saved.IFDEventList[e].eventStartPosition, read.IFDEventList[e].eventStartPosition);
+                Assert.Equal(saved.IFDEventList[e].eventSamples, read.IFDEventList[e].eventSamples);
+            }
+        }
+
+        // Reads a file holding only the given elements, as an older or foreign writer leaves it.
+        private static TDRFile readElements(string elements)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".tdr");
+            File.WriteAllText(path, "<?xml version=\"1.0\"?><tdr>" + elements + "</tdr>");
+            TDRFile file = new TDRFile();
+            file.filepath = path;
+            file.readFile();
+            File.Delete(path);
+            return file;
+        }
+
+        [Theory]
+        [InlineData("TT100", 999, 0u, 3, 1880u, 6)]   // TeleTracker, its default mask
+        [InlineData("TP100", 0, 0u, 4, 0u, 1)]        // TeleTracker Pro
+        [InlineData("T100", 999, 0u, 1, 24u, 2)]      // Tracker
+        [InlineData("J100", 0, 0u, 2, 8u, 1)]         // Jr
+        [InlineData("P100", 999, 0u, 0, 504u, 6)]     // Pro
+        [InlineData("X100", 256, 0u, 1, 24u, 2)]
+        [InlineData("X100", 512, 0u, 2, 8u, 1)]
+        [InlineData("P100", 0, 380u, 5, 380u, 6)]     // Pro upgraded to V2 by its mask
+        [InlineData("P100", 0, 2044u, 6, 2044u, 9)]   // and to V3
+        public void InstrumentTypeAndPulsesFollowSerialAndMask(string serial, int type, uint mask, int expectedType, uint expectedMask, int expectedPulses)
+        {
+            TDRFile file = readElements("<serialNumber>" + serial + "</serialNumber><InstrumentType>" + type +
+                                        "</InstrumentType><AvailablePulseWidths>" + mask + "</AvailablePulseWidths>");
+            Assert.Equal(expectedType, file.InstrumentType);
+            Assert.Equal(expectedMask, file.AvailablePulseWidth);
+            Assert.Equal(expectedPulses, file.numberOfPulseWidths);
+        }
+
+        [Fact]
+        public void GainIsClampedAndVOPTakesADecimalComma()
+        {
+            Assert.Equal(2, readElements("<serialNumber>T1</serialNumber><Vgain>0</Vgain>").vGain);
+            Assert.Equal(128, readElements("<serialNumber>T1</serialNumber><Vgain>500</Vgain>").vGain);
+            Assert.Equal(66.5, readElements("<serialNumber>T1</serialNumber><VOP>66,5</VOP>").VOP);
+            TDRFile teleTracker = readElements("<serialNumber>TT1</serialNumber><InstrumentType>3</InstrumentType>");
+            Assert.Equal(new[] { 5, 20, 100, 500, 1000, 2000 }, teleTracker.pulseValues[0..6]);
+        }
+
+        [Fact]
+        public void PulseEdgeIsWhereTheRiseLeavesTheBackground()
+        {
+            TDRFile file = new TDRFile();
+            for (int i = 0; i < 65536; i++)
+                file.waveformSamples[0, i] = i < 1500 ? 1000 : 1000 + System.Math.Min(i - 1500, 50) * 30;
+            file.findPulseEdges();
+            // 1501 is the last sample within 50 of the background, left of the first one 200 above it.
+            Assert.Equal(1501, file.Pulse_Left_Edge[0]);
+        }
+
+        [Fact]
+        public void ExportCSVWritesPulseRowZero()
+        {
+            TDRFile file = new TDRFile();
+            file.filepath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".tdr");
+            file.waveformSamples[0, 7] = 1234;
+            file.waveformSamples[1, 7] = 99;
+            Assert.True(file.exportCSV());
+            string[] lines = File.ReadAllLines(file.filepath + ".csv");
+            File.Delete(file.filepath + ".csv");
+            Assert.Equal(65536, lines.Length);
+            Assert.Equal("1234", lines[7]);
         }
     }
 }
