@@ -9,7 +9,8 @@ namespace TrackerView
     /// What an instrument reports about itself, and where its firmware is found.
     ///
     /// The hardware info block (the 256-byte reply to UFTP command 0x0C):
-    ///   bytes  0 to 15   serial number, ASCII, padded with zeros (all zeros when there is none)
+    ///   bytes  0 to 15   serial number, ASCII, padded with zeros (all zeros when there is none;
+    ///                    InstrumentUpdater then reads the serial with command 0x08 and takes processor 0)
     ///   bytes 16 to 17   processor, 16-bit big-endian
     ///   bytes 18 to 19   firmware revision, 16-bit big-endian
     ///   bytes 20 to 71   unused

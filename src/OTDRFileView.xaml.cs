@@ -224,7 +224,13 @@ namespace TrackerView
                     // unread, but it is still stored on the viewmodel.
                     if (sExtension.Equals(".csv"))      // load a csv file.
                     {
+                        // readCSVFile fills RawWaveform in place, so it is sized from the count line first.
+                        _otdrFile.RawWaveform = new UInt32[UInt32.Parse(System.Linq.Enumerable.First(File.ReadLines(_otdrFile.filepath)))];
                         _otdrFile.readCSVFile();
+                        _otdrFile.LogWaveform = new double[_otdrFile.FileSettings.FileSize_Samples];
+                        _otdrFile.MovingAverageWaveform = new double[_otdrFile.FileSettings.FileSize_Samples];
+                        _otdrFile.StandardDeviation = new double[_otdrFile.FileSettings.FileSize_Samples];
+                        _otdrFile.WaveformUtils_ConvertToLogDomain();
                     }
                     else if (sExtension.Equals(".sbk")) // load a sbk file.
                     {
@@ -302,6 +308,7 @@ namespace TrackerView
             _otdrFile.prePulseNoiseFloor = WaveformUtils_Log_PrePulseNoisefloor();
 
             _otdrFile.WfTopTxStartPos = WaveformUtils_TxStartPosition();
+            locateWaveformEvents();     // needs the noise floor and the launch position
 
             // Add Event annotations
             for (int x = 0; x < _otdrFile.EventList.Count; x++)

@@ -72,9 +72,9 @@ namespace TrackerView
                     if (m_USBDevice != null)
                         m_USBDevice.closeUSBDevice();
 
-                    MessageBoxResult result = MessageBox.Show((FindResource("UpdateAvailable1") as string) + "\n\n" +
+                    MessageBoxResult result = Dispatcher.Invoke(() => MessageBox.Show((FindResource("UpdateAvailable1") as string) + "\n\n" +
                                             FindResource("UpdateAvailable2")?.ToString(),
-                                            FindResource("UpdateFirmwareLabel") as string, MessageBoxButton.YesNo, MessageBoxImage.Question);
+                                            FindResource("UpdateFirmwareLabel") as string, MessageBoxButton.YesNo, MessageBoxImage.Question));
 
                     if (result == MessageBoxResult.Yes)
                     {
@@ -83,7 +83,6 @@ namespace TrackerView
                         {
                             InstrumentUpdater p = new InstrumentUpdater();
                             p.Show();
-                            p.Close();
                         });
                     }
                 }
