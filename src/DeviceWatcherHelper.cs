@@ -71,11 +71,11 @@ namespace TrackerView
         private bool transferingWaveform = false;
         private bool transferringFileComments = false;
 
-        private bool receivedHardwareInfo = false;
-        private bool receivedExtendedFileInfo = false;
-        private bool receivedFileNames = false;
-        private bool receivedFileComments = false;
-        private bool receivedWaveform = false;
+        private volatile bool receivedHardwareInfo = false;
+        private volatile bool receivedExtendedFileInfo = false;
+        private volatile bool receivedFileNames = false;
+        private volatile bool receivedFileComments = false;
+        private volatile bool receivedWaveform = false;
         private byte waveformToDownload = 0;
         int hardwareInfoPacketCount = 4;
 
