@@ -144,8 +144,10 @@ namespace TrackerView
         private void OnExportCSV(object sender, RoutedEventArgs e)
         {
             DocumentViewModel document = activeDocument;
+            if (document == null || !hasTrace(document))
+                return;
             // A trace with no file yet is saved first: its CSV goes next to its file.
-            if (document == null || !hasTrace(document) || (document.FilePath == null || !File.Exists(document.FilePath)) && !saveAs(document))
+            if ((document.FilePath == null || !File.Exists(document.FilePath)) && !saveAs(document))
                 return;
             if (document is TDRFileViewModel tdr)
                 tdr.vm_TDRFile.exportCSV();
