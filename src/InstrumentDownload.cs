@@ -40,16 +40,17 @@ namespace TrackerView
                     return null;
 
                 usb.selectedFileIndex = fileIndex + 1;
-                if (!usb.UFTP_Get_File_Settings())
-                    return null;
-                if (instrumentType(usb) == (int)OTDRFile.InstrumentTypeEnum.InstrumentType_OTrackerPro)
+                // An OTDR answers the settings in a layout of its own, at least 54 bytes; a TDR's
+                // holds at most 20, which the OTDR read refuses. The OTDR stores raw samples.
+                if (usb.UFTP_Get_OTDR_File_Settings())
                 {
-                    // An OTDR keeps its settings in a layout of their own, and raw samples.
                     InstrumentHardware.WaveformStorageFormat format = InstrumentHardware.WaveformStorageFormat.UInt32_Waveform;
-                    if (!usb.UFTP_Get_OTDR_File_Settings() || !usb.UFTP_Get_File_Info() || !usb.UFTP_Get_OTDR_Waveform((byte)format))
+                    if (!usb.UFTP_Get_File_Info() || !usb.UFTP_Get_OTDR_Waveform((byte)format))
                         return null;
                     return buildOTDRFile(usb, format);
                 }
+                if (!usb.UFTP_Get_File_Settings())
+                    return null;
                 if (!usb.UFTP_Get_File_Info() || !usb.UFTP_Get_Cell_Waveforms())
                     return null;
                 if (usb.extendedDataIFDEventCount > 0 && !usb.UFTP_Get_IFD_Events((byte)fileIndex))

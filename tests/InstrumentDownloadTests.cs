@@ -94,14 +94,16 @@ namespace TrackerView.Tests
             bigEndian(0, 3100).Concat(bigEndian(Enumerable.Range(500, 126).ToArray())).ToArray().CopyTo(events, 256);
 
             replyHardware("T0001234", 24);
-            reply(new byte[] { 20 }, bigEndian(665, 1800, 1900, 2500, 1, 2, 1, 3, 0, 2));
+            // The settings are asked for twice: in the OTDR layout, refused, then in the TDR layout
+            for (int i = 0; i < 2; i++)
+                reply(new byte[] { 20 }, bigEndian(665, 1800, 1900, 2500, 1, 2, 1, 3, 0, 2));
             reply(BitConverter.GetBytes(cells.Length));
             reply(cells);
             reply(events);
             TDRFile file = (TDRFile)InstrumentDownload.downloadTrace(usb, 1);
 
             Assert.Equal(new byte[] { 0x0B, 1 }, sim.ControlOuts[1]);
-            Assert.Equal(new byte[] { 0x0F, 1 }, sim.ControlOuts[4]);
+            Assert.Equal(new byte[] { 0x0F, 1 }, sim.ControlOuts[5]);
             Assert.Equal(66.5, file.VOP);
             Assert.Equal(new[] { 1800, 1900, 2500 }, new[] { file.Cursor1x, file.Cursor2x, file.Cursor3x });
             Assert.Equal(new[] { 1776, 2278 }, new[] { file.xMin, file.xMax });
@@ -147,7 +149,6 @@ namespace TrackerView.Tests
             BitConverter.GetBytes((ushort)300).CopyTo(settings, 34);
 
             replyHardware("OT000042", 0);
-            reply(new byte[] { 10 }, bigEndian(850, 0, 0, 0, 7));
             reply(new byte[] { 54 }, settings);
             reply(BitConverter.GetBytes(raw.Length * 4));
             reply(raw.SelectMany(BitConverter.GetBytes).ToArray());
@@ -169,7 +170,8 @@ namespace TrackerView.Tests
         {
             usb.fileNames = new[] { "TRACE001.TDR" };
             replyHardware("J0000007", 0);
-            reply(new byte[] { 8 }, bigEndian(665, 1800, 1900, 2500));
+            for (int i = 0; i < 2; i++)
+                reply(new byte[] { 8 }, bigEndian(665, 1800, 1900, 2500));
             reply();
             Assert.Null(InstrumentDownload.downloadTrace(usb, 0));
         }
