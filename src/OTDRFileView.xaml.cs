@@ -227,6 +227,9 @@ namespace TrackerView
                         // readCSVFile fills RawWaveform in place, so it is sized from the count line first.
                         _otdrFile.RawWaveform = new UInt32[UInt32.Parse(System.Linq.Enumerable.First(File.ReadLines(_otdrFile.filepath)))];
                         _otdrFile.readCSVFile();
+                        // The whole trace is in view, as for a downloaded trace.
+                        _otdrFile.xMin = _otdrFile.StartingDisplaySample;
+                        _otdrFile.xMax = _otdrFile.FileSettings.FileSize_Samples;
                         _otdrFile.LogWaveform = new double[_otdrFile.FileSettings.FileSize_Samples];
                         _otdrFile.MovingAverageWaveform = new double[_otdrFile.FileSettings.FileSize_Samples];
                         _otdrFile.StandardDeviation = new double[_otdrFile.FileSettings.FileSize_Samples];
@@ -325,6 +328,9 @@ namespace TrackerView
                 Zoom2Waveform.Annotations[x + Zoom2NonEventAnnotations].X1 = _otdrFile.EventList[x].x_start;
                 Zoom3Waveform.Annotations[x + Zoom3NonEventAnnotations].X1 = _otdrFile.EventList[x].x_start;
             }
+            // The events are marked, so Auto Search now offers to erase them.
+            AutoSearchActive = true;
+            TopAutoSearch.Content = this.FindResource("EraseEventsLabel");
 
             // Find the beginning of the waveform to constrain the horizontal zoom
             minX = _otdrFile.WfTopTxStartPos;
@@ -787,6 +793,21 @@ namespace TrackerView
         private void onAutoSearchButtonClicked(object sender, RoutedEventArgs e)
         {
             SetModified();      // Throw the modified bit for the UI (save button)
+
+            // Toggles as the TDR view's Auto Search does: mark the events found, or move their
+            // markers to sample 0.
+            AutoSearchActive = !AutoSearchActive;
+            if (AutoSearchActive)
+                locateWaveformEvents();
+            for (int x = 0; x < _otdrFile.EventList.Count && x < 128; x++)
+            {
+                uint position = AutoSearchActive ? _otdrFile.EventList[x].x_start : 0;
+                TopWaveform.Annotations[x + TopWaveformNonEventAnnotations].X1 = position;
+                Zoom1Waveform.Annotations[x + Zoom1NonEventAnnotations].X1 = position;
+                Zoom2Waveform.Annotations[x + Zoom2NonEventAnnotations].X1 = position;
+                Zoom3Waveform.Annotations[x + Zoom3NonEventAnnotations].X1 = position;
+            }
+            TopAutoSearch.Content = this.FindResource(AutoSearchActive ? "EraseEventsLabel" : "AutoSearchLabel");
         }
 
         /////////////////////////////////////////////////////////////////
@@ -1018,6 +1039,18 @@ namespace TrackerView
                 {
                     IncrementHorizontalPosition(true);
                 }
+            }
+            //////////////////////////////////
+            // Action for the IoR Menu     //
+            ////////////////////////////////
+            else if (TopMenuSelection == TopVOP && (SubMenuSelection == Sub5 || (SubMenuSelection == Sub4 && _otdrFile.FileSettings.IOR > 1)))
+            {
+                // Down and up arrows step the IoR by the 0.01 that its label shows, as the TDR
+                // view's arrows step the VOP.
+                SetModified();
+                _otdrFile.FileSettings.IOR += SubMenuSelection == Sub4 ? -0.01 : 0.01;
+                TopVOP.Content = string.Format("IoR\n{0:0.00}", _otdrFile.FileSettings.IOR);
+                updateZoomLabels();
             }
 
             // Only gain and range keep a highlighted choice. HPos and IoR buttons stay gray.
@@ -1820,7 +1853,21 @@ namespace TrackerView
 
         private void OnPrint(object sender, RoutedEventArgs e)
         {
-
+            // As the TDR view prints: landscape on the default queue, a quarter-inch margin (in
+            // device-independent units), the job named after the file, the PDF export's layouts.
+            System.Windows.Controls.PrintDialog printDialog = new System.Windows.Controls.PrintDialog();
+            printDialog.PrintQueue = System.Printing.LocalPrintServer.GetDefaultPrintQueue();
+            printDialog.PrintTicket = printDialog.PrintQueue.DefaultPrintTicket;
+            printDialog.PrintTicket.PageOrientation = System.Printing.PageOrientation.Landscape;
+            if (printDialog.ShowDialog() == true)
+            {
+                Grid page = HideZoomActive ? createPrintLayout_ZoomHidden().PageGrid : createPrintLayout().PageGrid;
+                var printSize = new System.Windows.Size(printDialog.PrintableAreaWidth, printDialog.PrintableAreaHeight);
+                page.Margin = new Thickness(24);
+                page.Measure(printSize);
+                page.Arrange(new Rect(printSize));
+                printDialog.PrintVisual(page, System.IO.Path.GetFileNameWithoutExtension(_otdrFile.filepath));
+            }
         }
 
         private PrintLayout_ZoomHidden createPrintLayout_ZoomHidden()
@@ -1918,6 +1965,43 @@ namespace TrackerView
         ////////////////////
         public void OnResetWaveformToSavedState(object sender, RoutedEventArgs e)
         {
+            // Puts back the state recorded at load or at the last save, as the TDR view's Reset
+            // does, then refreshes the charts, labels and menus from it.
+            _otdrFile.xMax = _otdrFile.Saved_xMax;
+            _otdrFile.xMin = _otdrFile.Saved_xMin;
+            _otdrFile.FileSettings.Cursor1 = _otdrFile.Saved_Cursor1x;
+            _otdrFile.FileSettings.Cursor2 = _otdrFile.Saved_Cursor2x;
+            _otdrFile.FileSettings.Cursor3 = _otdrFile.Saved_Cursor3x;
+            _otdrFile.hGain = _otdrFile.Saved_hGain;
+            _otdrFile.FileSettings.PulseWidth = _otdrFile.Saved_PulseWidth;
+            _otdrFile.FileSettings.IOR = _otdrFile.Saved_IOR;
+            setnSecResolution(_otdrFile.Saved_SampleResolution);
+
+            Cursor1.X1 = _otdrFile.FileSettings.Cursor1;
+            Cursor1.X2 = _otdrFile.FileSettings.Cursor1;
+            Cursor2.X1 = _otdrFile.FileSettings.Cursor2;
+            Cursor2.X2 = _otdrFile.FileSettings.Cursor2;
+            Cursor3.X1 = _otdrFile.FileSettings.Cursor3;
+            Cursor3.X2 = _otdrFile.FileSettings.Cursor3;
+
+            // The gain sets yMin and yMax and the zoom charts' dB ranges around the cursors.
+            setVerticalGain(_otdrFile.Saved_vGain);
+            TopVGainL2.Text = HideZoomActive ? string.Format("{0}x", _otdrFile.vGain) : string.Format("{0}x/{1}x", _otdrFile.vGain, _otdrFile.vGain * 4);
+            SampleAxis.VisibleRange = new DoubleRange(_otdrFile.xMin, _otdrFile.xMax);
+            setZoomWaveformRanges();
+            TopVOP.Content = string.Format("IoR\n{0:0.00}", _otdrFile.FileSettings.IOR);
+            TopPulseL2.Text = string.Format("{0} ns", _otdrFile.FileSettings.PulseWidth);
+            updateZoomLabels();
+
+            // The slider follows the restored span without moving the view, as the load sets it;
+            // the open menu is chosen again so that its highlight follows the restored gain.
+            RangeBarUpdate = false;
+            RangeSlider.Value = Math.Max(RangeSlider.Minimum, Math.Log((_otdrFile.xMax - _otdrFile.xMin - 100) / 175) / Math.Log(131072) * 65536 * 2);
+            RangeBarUpdate = true;
+            OnTopMenuButton(TopMenuSelection, null);
+
+            // Otherwise closing would offer to save the state just restored.
+            ((OTDRFileViewModel)DataContext).IsModified = false;
         }
 
         private void OnOTDRFileView_SizeChanged(object sender, RoutedEventArgs e)

@@ -642,9 +642,9 @@ namespace TrackerView
             for (index = 0; index < index_length; index++)
             {
 
-                // Samples below the baseline all get one fixed floor value instead of the log of a
-                // negative number.
-                if( RawWaveform[index] < base_line) { LogWaveform[index] = gain * (logBaseline - logdTemp) ; }
+                // Samples at or below the baseline all get one fixed floor value instead of the log
+                // of a number that is not positive.
+                if( RawWaveform[index] <= base_line) { LogWaveform[index] = gain * (logBaseline - logdTemp) ; }
                 else
                 {
                     double y = RawWaveform[index];

@@ -117,6 +117,8 @@ namespace TrackerView.Tests
             Assert.Equal(-5.0, csv.LogWaveform[260], 9);
             double floor = 5 * (Math.Log10(10.00001) - 3);
             Assert.Equal(floor, csv.LogWaveform[270], 9);
+            // Samples equal to the baseline get the floor too, not log10(0)
+            Assert.Equal(floor, csv.LogWaveform[200], 9);
             Assert.Equal(floor, csv.LogWaveform[299], 9);
         }
 
