@@ -107,6 +107,8 @@ namespace TrackerView
                 return;
             }
             tdrFile.Comments = device.Comments[cell].TrimEnd('\0', ' ');
+            // The instrument's name for the trace, as its tab shows it, names the print job.
+            tdrFile.filepath = device.FileNames[cell];
             traceDownloaded(tdrFile, device.FileNames[cell]);
             // The device's tdrFile is now the document's, so this window is done.
             Close();

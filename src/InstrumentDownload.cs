@@ -71,6 +71,7 @@ namespace TrackerView
         public static TDRFile buildTDRFile(Springbok_USB_Device usb, UInt32 availablePulses)
         {
             TDRFile file = new TDRFile();
+            file.filepath = name(usb);
             file.SerialNumber = usb.instrumentSerialNumber;
             file.Comments = comment(usb);
             file.VOP = usb.extendedDataVOP / 10.0;
@@ -110,6 +111,7 @@ namespace TrackerView
         {
             OTDRFile file = new OTDRFile();
             file.InstrumentType = (int)OTDRFile.InstrumentTypeEnum.InstrumentType_OTrackerPro;
+            file.filepath = name(usb);
             file.SerialNumber = usb.instrumentSerialNumber;
             file.Comments = comment(usb);
             file.FileSettings = usb.otdrFileSettings;
@@ -148,6 +150,13 @@ namespace TrackerView
             if (serial.StartsWith("J"))
                 return (int)TDRFile.InstrumentTypeEnum.InstrumentType_Jr;
             return (int)TDRFile.InstrumentTypeEnum.InstrumentType_Pro;
+        }
+
+        // The instrument's name for the trace, as its document tab shows it: until Save As it
+        // stands as the file's path, which names the print job.
+        private static string name(Springbok_USB_Device usb)
+        {
+            return usb.fileNames[usb.selectedFileIndex - 1].TrimEnd('\0');
         }
 
         // Comments come in fixed-length chunks padded with zeros, which a file cannot hold.

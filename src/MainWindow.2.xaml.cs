@@ -44,12 +44,12 @@ namespace TrackerView
 
                 int index = picker.SelectedIndex;
                 SpringbokFileType trace = await Task.Run(() => InstrumentDownload.downloadTrace(usb, index));
-                string name = usb.fileNames[index].TrimEnd('\0');
-                // Not yet saved anywhere: closing it asks to save.
+                // Not yet saved anywhere: closing it asks to save. Its tab shows the instrument's name
+                // for it, which the trace carries as its path.
                 if (trace is TDRFile tdrFile)
-                    addDocument(new TDRFileViewModel { Text = name, vm_TDRFile = tdrFile, IsModified = true });
+                    addDocument(new TDRFileViewModel { Text = tdrFile.filepath, vm_TDRFile = tdrFile, IsModified = true });
                 else if (trace is OTDRFile otdrFile)
-                    addDocument(new OTDRFileViewModel { Text = name, vm_OTDRFile = otdrFile, IsModified = true });
+                    addDocument(new OTDRFileViewModel { Text = otdrFile.filepath, vm_OTDRFile = otdrFile, IsModified = true });
                 else
                     MessageBox.Show(this, "The trace could not be downloaded.", Title);
             }

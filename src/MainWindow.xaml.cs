@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Configuration;
 using System.Linq;
 using System.IO;
 using System.Windows;
@@ -28,6 +29,9 @@ namespace TrackerView
 
         public MainWindow()
         {
+            // The VOP favourites are kept beside the per-user settings file, whose folder the
+            // settings make only when first saved.
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.PerUserRoamingAndLocal).FilePath));
             mergeLanguageDictionary(Settings.Default.Language);
             InitializeComponent();
 

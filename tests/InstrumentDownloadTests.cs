@@ -81,7 +81,7 @@ namespace TrackerView.Tests
         [Fact]
         public void TwoPulseTraceDownloadsAndSurvivesSaveAndRead()
         {
-            usb.fileNames = new[] { "TRACE001.TDR", "TRACE002.TDR" };
+            usb.fileNames = new[] { "TRACE001.TDR\0\0\0", "TRACE002.TDR\0\0\0" };
             usb.fileComments = new[] { "", "pair 3\0\0\0" };
             Func<int, int, int> sample = (pulse, i) => (i * 3 + pulse * 5000) % 60000;
             // UFTP_Get_Cell_Waveforms takes sample 63 - k / 1024 + 64 * (k % 1024) from position k
@@ -110,6 +110,8 @@ namespace TrackerView.Tests
             Assert.Equal(2, file.numberOfPulseWidths);
             Assert.Equal(new[] { 5, 20 }, file.pulseValues.Take(2));
 
+            // The instrument's name for the trace stands as its path until Save As: it names the print job
+            Assert.Equal("TRACE002.TDR", file.filepath);
             file.filepath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".tdr");
             file.saveFile();
             TDRFile read = new TDRFile();
@@ -162,7 +164,7 @@ namespace TrackerView.Tests
             Assert.Equal(2048, file.StandardDeviation.Length);
             Assert.Equal(new object[] { 1.4682, 1310u, 100u, 0.25, 300u }, new object[] { file.FileSettings.IOR,
                 file.FileSettings.WaveLength, file.FileSettings.PulseWidth, file.FileSettings.SampleResolution, file.FileSettings.Cursor1 });
-            Assert.Equal(new[] { "OT000042", "span 2" }, new[] { file.SerialNumber, file.Comments });
+            Assert.Equal(new[] { "OTDR0001.SBK", "OT000042", "span 2" }, new[] { file.filepath, file.SerialNumber, file.Comments });
         }
 
         [Fact]
