@@ -272,6 +272,8 @@ namespace TrackerView
         {
             DRAVATRO_BLE_Device DRAVATRO_device = new DRAVATRO_BLE_Device();
             var bluetoothLeDevice = await Windows.Devices.Bluetooth.BluetoothLEDevice.FromIdAsync(deviceInfo.Id);
+            if (bluetoothLeDevice == null)
+                return false;
             DRAVATRO_device.bluetoothLeDevice = bluetoothLeDevice;
             GattDeviceServicesResult result = await DRAVATRO_device.bluetoothLeDevice.GetGattServicesAsync();
             if (result.Status == GattCommunicationStatus.Success)
@@ -318,6 +320,7 @@ namespace TrackerView
             {
                 if (c.Uuid.ToString().Equals(TrackerChar_RequestMissingPacket))
                 {
+                    this.receivedHardwareInfo = false;
                     GattCommunicationStatus status = await c.WriteValueAsync(readyForNextPacket.AsBuffer());
                     if (status == GattCommunicationStatus.Success)
                     {
@@ -344,6 +347,7 @@ namespace TrackerView
             {
                 if (gc.Uuid.ToString().Equals(TrackerChar_RequestMissingPacket))
                 {
+                    this.receivedExtendedFileInfo = false;
                     GattCommunicationStatus status = await gc.WriteValueAsync(commandBytes.AsBuffer());
                     if (status == GattCommunicationStatus.Success)
                     {
@@ -384,6 +388,8 @@ namespace TrackerView
             {
                 if (c.Uuid.ToString().Equals(TrackerChar_RequestWaveformNames))
                 {
+                    activeDevice.FileNames.Clear();
+                    this.receivedFileNames = false;
                     this.transferingFileNames = true;
                     GattCommunicationStatus status = await c.WriteValueAsync(command.AsBuffer());
                     if (status == GattCommunicationStatus.Success)
@@ -393,7 +399,7 @@ namespace TrackerView
                     }
                     else
                     {
-                        this.transferingWaveform = false;
+                        this.transferingFileNames = false;
                     }
                 }
             }
@@ -408,6 +414,8 @@ namespace TrackerView
             {
                 if (c.Uuid.ToString().Equals(TrackerChar_RequestFileComments))
                 {
+                    activeDevice.CommentsPackets.Clear();
+                    this.receivedFileComments = false;
                     this.transferringFileComments = true;
                     GattCommunicationStatus status = await c.WriteValueAsync(command.AsBuffer());
                     if (status == GattCommunicationStatus.Success)
@@ -417,7 +425,7 @@ namespace TrackerView
                     }
                     else
                     {
-                        this.transferingWaveform = false;
+                        this.transferringFileComments = false;
                     }
                 }
             }

@@ -52,6 +52,13 @@ namespace TrackerView
                         hardware.Processor = 0;
                     }
                 }
+                if (hardware == null)
+                {
+                    // Neither reply names the instrument, so there is no firmware to pick for it
+                    Instrument.closeUSBDevice();
+                    this.Dispatcher.Invoke(() => Instrument_Detected_Label.Text += "Not Found");
+                    return result;
+                }
 
                 FirmwareFileName = hardware.getFirmwareFileName();
                 FirmwareRevNumberName = hardware.getFirmwareRevNumberName();
@@ -113,12 +120,16 @@ namespace TrackerView
                                 if (response_message.IsSuccessStatusCode)
                                     using (Stream ms = response_message.Content.ReadAsStreamAsync().Result)
                                     {
-                                        string newFirmwareFilePath = localFirmwareFilePath;
+                                        // Kept apart until it is whole, so a broken download leaves no truncated file to send
+                                        string newFirmwareFilePath = localFirmwareFilePath + ".part";
                                         using (FileStream fileStream = File.Open(newFirmwareFilePath, FileMode.Create))
                                         {
                                             ms.CopyTo(fileStream);
                                         }
-                                        Console.WriteLine("File downloaded successfully to " + newFirmwareFilePath);
+                                        File.Move(newFirmwareFilePath, localFirmwareFilePath, true);
+                                        Console.WriteLine("File downloaded successfully to " + localFirmwareFilePath);
+                                        // update the local revision number
+                                        hardware.setTrackerFirmwareRev(localFirmwareRevNumberPath, OnlineRevNumber);
                                     }
                                 else
                                     Console.WriteLine(string.Format("Error: {0}", response_message.StatusCode));
@@ -130,8 +141,6 @@ namespace TrackerView
                                 Console.WriteLine("Message :{0} ", e.Message);
                             }
                         }
-                        // update the local revision number
-                        hardware.setTrackerFirmwareRev(localFirmwareRevNumberPath, OnlineRevNumber);
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is AggregateException || ex is HttpRequestException || ex is FormatException)
@@ -144,11 +153,11 @@ namespace TrackerView
                     {
                         SentToDevice_Label.Visibility = Visibility.Visible;
                     });
-                    Instrument.UFTP_Send_Firmware_File(localFirmwareFilePath);
-                    this.Dispatcher.Invoke(() =>
-                    {
-                        Done_Label.Visibility = Visibility.Visible;
-                    });
+                    if (Instrument.UFTP_Send_Firmware_File(localFirmwareFilePath))
+                        this.Dispatcher.Invoke(() =>
+                        {
+                            Done_Label.Visibility = Visibility.Visible;
+                        });
                 }
 
                 Instrument.closeUSBDevice();

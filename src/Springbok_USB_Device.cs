@@ -260,7 +260,7 @@ namespace TrackerView
                 {
                     byte[] returnBuffer = new byte[lenBuffer[0]];
                     retVal = BulkIn.Read(returnBuffer);
-                    if (retVal >= 44 && returnBuffer.Length >= 54)
+                    if (retVal >= 54 && returnBuffer.Length >= 54)
                     {
                         otdrFileSettings.IOR = BitConverter.ToDouble(returnBuffer, 0);
                         otdrFileSettings.WaveLength = BitConverter.ToUInt32(returnBuffer, 8);
@@ -300,12 +300,13 @@ namespace TrackerView
             Byte[] buffer = new Byte[5];
             byte[] lenbyte = BitConverter.GetBytes(newTransferLength);
             buffer[0] = UFTP_COMMAND_SET_TRANSFER_LENGTH;
-            transferLength = newTransferLength;
             buffer[1] = lenbyte[0];
             buffer[2] = lenbyte[1];
             buffer[3] = lenbyte[2];
             buffer[4] = lenbyte[3];
             returnValue = UFTP_Send_Command(buffer);
+            if (returnValue)
+                transferLength = newTransferLength;
             return returnValue;
         }
 
@@ -366,8 +367,8 @@ namespace TrackerView
             buffer[2] = lenbyte[1];
             buffer[3] = lenbyte[2];
             buffer[4] = lenbyte[3];
-            UFTP_Set_Transfer_Length(localTransferLength);
-            UFTP_Send_Command(buffer);
+            if (!UFTP_Set_Transfer_Length(localTransferLength) || !UFTP_Send_Command(buffer))
+                return false;
 
             byte[] tempBuff = new byte[localTransferLength];
 
@@ -565,13 +566,18 @@ namespace TrackerView
             {
                 Byte[] transferBuffer = new Byte[totalfileLength];
                 int retVal = 0;
-                for (int i = 0; i < ((transferBuffer.Length) / transferLength); i++)
+                int i = 0;
+                for (; i < ((transferBuffer.Length) / transferLength); i++)
                 {
                     retVal += BulkIn.Read(transferBuffer, (transferLength * i), transferLength);
                     if (retVal == transferBuffer.Length)
                     {
                         break;
                     }
+                }
+                if (transferBuffer.Length % transferLength != 0)
+                {
+                    retVal += BulkIn.Read(transferBuffer, (transferLength * i), transferBuffer.Length % transferLength);
                 }
 
                 //Rearange the waveform bytes

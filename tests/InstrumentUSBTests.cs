@@ -160,5 +160,22 @@ namespace TrackerView.Tests
             Assert.Equal(new[] { 4096, 4096, 100 }, sim.Written.Select(w => w.Length));
             Assert.Equal(firmware, sim.Written.SelectMany(w => w));
         }
+
+        [Fact]
+        public void FirmwareFileIsNotSentWhenACommandIsRefused()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.WriteAllBytes(path, new byte[5000]);
+            // The transfer length refused, then the transfer length taken and the write refused
+            sim.QueueInterrupt(new byte[] { 0, 1 });
+            Assert.False(device.UFTP_Send_Firmware_File(path));
+            sim.QueueInterrupt(Accepted);
+            sim.QueueInterrupt(new byte[] { 0, 1 });
+            Assert.False(device.UFTP_Send_Firmware_File(path));
+            File.Delete(path);
+
+            Assert.Equal(3, sim.ControlOuts.Count);
+            Assert.Empty(sim.Written);
+        }
     }
 }
