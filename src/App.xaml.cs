@@ -21,9 +21,9 @@ namespace TrackerView
 			if (e.Args.Length == 1)
 			{
 				string FileName = e.Args[0];
-				// Only these extensions are opened, and the check is case-sensitive. Any other
-				// single argument is ignored.
-				if (FileName.EndsWith(".tdr") || FileName.EndsWith(".sbk") || FileName.EndsWith(".csv"))
+				// Only these extensions are opened, in any case. Any other single argument is
+				// ignored.
+				if (FileName.EndsWith(".tdr", StringComparison.OrdinalIgnoreCase) || FileName.EndsWith(".sbk", StringComparison.OrdinalIgnoreCase) || FileName.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
 				{
 					main.OpenStartupFile(FileName);
 				}

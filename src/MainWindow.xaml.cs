@@ -76,9 +76,9 @@ namespace TrackerView
         {
             DocumentViewModel document;
             string extension = Path.GetExtension(path);
-            if (extension.Equals(".tdr"))
+            if (extension.Equals(".tdr", StringComparison.OrdinalIgnoreCase))
                 document = new TDRFileViewModel();
-            else if (extension.Equals(".sbk") || extension.Equals(".csv"))
+            else if (extension.Equals(".sbk", StringComparison.OrdinalIgnoreCase) || extension.Equals(".csv", StringComparison.OrdinalIgnoreCase))
                 document = new OTDRFileViewModel();
             else
                 return;
@@ -168,7 +168,7 @@ namespace TrackerView
             if (!hasTrace(document))
                 return false;
             string extension = document is TDRFileViewModel ? ".tdr" : ".sbk";
-            if (document.FilePath == null || !File.Exists(document.FilePath) || Path.GetExtension(document.FilePath) != extension)
+            if (document.FilePath == null || !File.Exists(document.FilePath) || !Path.GetExtension(document.FilePath).Equals(extension, StringComparison.OrdinalIgnoreCase))
                 return saveAs(document);
             writeFile(document, document.FilePath);
             return true;

@@ -164,8 +164,10 @@ namespace TrackerView
             int waveformIndex = 0;
             int samples = 0;
 
-            FileStream stream = System.IO.File.Open(filepath, System.IO.FileMode.Open);
+            FileStream stream = System.IO.File.Open(filepath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read);
             XmlReaderSettings readerSettings = new XmlReaderSettings();
+            // The reader closes the stream even when a parse error throws.
+            readerSettings.CloseInput = true;
 
             using (XmlReader reader = XmlReader.Create(stream, readerSettings))
             {
@@ -330,21 +332,21 @@ namespace TrackerView
             stream.Close();
 
             // An InstrumentType of 999, or 0 on a serial that does not start with 'P', is
-            // re-derived from the serial number's prefix. SerialNumber must then hold at least two
-            // characters, or the indexing throws.
-            if (InstrumentType == 999 || (InstrumentType == 0 && SerialNumber[0] != 'P'))
+            // re-derived from the serial number's prefix. An empty serial, as a file saved with no
+            // serial number holds, gives Pro.
+            if (InstrumentType == 999 || (InstrumentType == 0 && !SerialNumber.StartsWith("P")))
             {
                 // "TT" must be tested before the single 'T' case, or TeleTracker serials would
                 // become Tracker.
-                if (SerialNumber[0] == 'T' && SerialNumber[1] == 'T' && InstrumentType != 3)
+                if (SerialNumber.StartsWith("TT") && InstrumentType != 3)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_TeleTracker;
-                else if (SerialNumber[0] == 'T' && SerialNumber[1] == 'P' && InstrumentType != 4)
+                else if (SerialNumber.StartsWith("TP") && InstrumentType != 4)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_TeleTrackerPro;
-                else if (SerialNumber[0] == 'T' && InstrumentType != 1)
+                else if (SerialNumber.StartsWith("T") && InstrumentType != 1)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_Tracker;
-                else if (SerialNumber[0] == 'P' && (InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro_V2 || InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro_V3))
+                else if (SerialNumber.StartsWith("P") && (InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro_V2 || InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro_V3))
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_Pro;
-                else if (SerialNumber[0] == 'J' && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Jr)
+                else if (SerialNumber.StartsWith("J") && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Jr)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_Jr;
                 else
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_Pro;
@@ -528,6 +530,7 @@ namespace TrackerView
             writer.WriteEndDocument();
             writer.Flush();
             writer.Close();
+            success = true;
 
             // The snapshot is taken only after the writer has closed. If an exception is thrown
             // during the write, the Saved_ values are left unchanged.

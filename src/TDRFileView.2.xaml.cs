@@ -631,7 +631,7 @@ namespace TrackerView
             // xMin, value = log(span - 100 / 175) / log(131072) * 131072. A span of 275 gives
             // log(1) = 0, so the slider sits at 0; a span of 100 + 175 * 131072 gives the top
             // value 131072. A span of 275 or less makes the log zero, negative or NaN.
-            double newValue = (Math.Log((_tdrFile.xMax - _tdrFile.xMin - 100) / 175) / Math.Log(131072)) * 65536 * 2;
+            double newValue = (Math.Log((_tdrFile.xMax - _tdrFile.xMin - 100) / 175.0) / Math.Log(131072)) * 65536 * 2;
 
             // Set the slider to visually indicate where the user is in the waveform
             RangeSlider.Value = newValue;

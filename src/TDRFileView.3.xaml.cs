@@ -208,7 +208,7 @@ namespace TrackerView
             // 175, log base 131072, times 131072. Example: a width of 275 samples gives log(1) =
             // 0, so the slider sits at 0. A width of 100 or less makes the log argument zero or
             // negative, so the result is -Infinity or NaN.
-            double zoom = Math.Log((_tdrFile.xMax - _tdrFile.xMin - 100) / 175) / Math.Log(131072) * 65536 * 2; // To update the scales
+            double zoom = Math.Log((_tdrFile.xMax - _tdrFile.xMin - 100) / 175.0) / Math.Log(131072) * 65536 * 2; // To update the scales
 
             // Infinite results are clamped to the slider's ends. NaN fails both tests and is
             // assigned as it stands.

@@ -413,7 +413,7 @@ namespace TrackerView
                 // Maps the span logarithmically onto the slider. The span less 100, divided by
                 // 175, is taken as a log base 131072 and scaled by 131072. Example: xMax - xMin =
                 // 17600 gives 100, log base 131072 of 100 ≈ 0.391, so the slider value is ≈ 51300.
-                double newValue = (Math.Log(Convert.ToDouble((_tdrFile.xMax - _tdrFile.xMin - 100) / 175)) / Math.Log(131072)) * 65536 * 2;
+                double newValue = (Math.Log(Convert.ToDouble(_tdrFile.xMax - _tdrFile.xMin - 100) / 175) / Math.Log(131072)) * 65536 * 2;
                 RangeSlider.Value = newValue;
             }
 

@@ -115,18 +115,19 @@ namespace TrackerView
 				double VOPMin = 0.0;
 				if (VOPFormat == 2)
 				{
-					VOPMax = 486.0;
+					VOPMax = CurrentUnits ? 149.896229 : 486.0;
 				}
 
 				// Both bounds are exclusive, so zero and the maximum itself are rejected. The
-				// maximum is 100 for percent and 486 in format 2.
+				// maximum is 100 for percent; in format 2 it is 149.896229 (100 %) in metres and
+				// 486 in feet.
 				if ((value > VOPMin) && (value < VOPMax))
 				{
 					VOPSlotItem newItem = new VOPSlotItem();
 					if (VOPFormat == 2)
 					{
-						// Converts the entered derived value back to percent. For example, 150
-						// with CurrentUnits set gives 150 * 100 / 149.896229, about 100.07.
+						// Converts the entered derived value back to percent. For example, 100
+						// with CurrentUnits set gives 100 * 100 / 149.896229, about 66.71.
 						if (CurrentUnits)
 							newItem.VOPValue = value * 100/149.896229;
 						else

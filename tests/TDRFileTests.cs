@@ -33,7 +33,7 @@ namespace TrackerView.Tests
                 saved.IFDEventList.Add(ifd);
             }
             saved.IFD_Event_Count = 2;
-            saved.saveFile();
+            Assert.True(saved.saveFile());
 
             TDRFile read = new TDRFile();
             read.filepath = path;
@@ -58,6 +58,24 @@ namespace TrackerView.Tests
                 Assert.Equal(saved.IFDEventList[e].eventStartPosition, read.IFDEventList[e].eventStartPosition);
                 Assert.Equal(saved.IFDEventList[e].eventSamples, read.IFDEventList[e].eventSamples);
             }
+        }
+
+        [Fact]
+        public void FileSavedWithNoSerialNumberOpensAsProWhileAnotherReaderHoldsIt()
+        {
+            string path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".tdr");
+            TDRFile saved = new TDRFile();
+            saved.filepath = path;
+            saved.parseAvailablePulses();
+            saved.saveFile();
+
+            TDRFile read = new TDRFile();
+            read.filepath = path;
+            using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.True(read.readFile());
+            File.Delete(path);
+            Assert.Equal((int)TDRFile.InstrumentTypeEnum.InstrumentType_Pro, read.InstrumentType);
+            Assert.Equal(6, read.numberOfPulseWidths);
         }
 
         // Reads a file holding only the given elements, as an older or foreign writer leaves it.
