@@ -191,6 +191,9 @@ namespace TrackerView
             if (!LoadingDone)
             {
                 loadFromTDRFile();          // Only happens the first time the view is shown.
+                // With no file and no path yet, loading stays pending for a later Loaded event.
+                OTDRFileViewModel myvm = (OTDRFileViewModel)this.DataContext;
+                if (myvm.vm_OTDRFile == null && myvm.FilePath == null) return;
                 LoadingDone = true;
 
 
@@ -220,9 +223,9 @@ namespace TrackerView
                     _otdrFile = new OTDRFile();
                     _otdrFile.filepath = myvm.FilePath;
                     string sExtension = System.IO.Path.GetExtension(_otdrFile.filepath);
-                    // The extension test is case-sensitive. Any other extension leaves the file
-                    // unread, but it is still stored on the viewmodel.
-                    if (sExtension.Equals(".csv"))      // load a csv file.
+                    // The extension test ignores case. Any other extension leaves the file unread,
+                    // but it is still stored on the viewmodel.
+                    if (sExtension.Equals(".csv", StringComparison.OrdinalIgnoreCase))      // load a csv file.
                     {
                         // readCSVFile fills RawWaveform in place, so it is sized from the count line first.
                         _otdrFile.RawWaveform = new UInt32[UInt32.Parse(System.Linq.Enumerable.First(File.ReadLines(_otdrFile.filepath)))];
@@ -235,7 +238,7 @@ namespace TrackerView
                         _otdrFile.StandardDeviation = new double[_otdrFile.FileSettings.FileSize_Samples];
                         _otdrFile.WaveformUtils_ConvertToLogDomain();
                     }
-                    else if (sExtension.Equals(".sbk")) // load a sbk file.
+                    else if (sExtension.Equals(".sbk", StringComparison.OrdinalIgnoreCase)) // load a sbk file.
                     {
                         _otdrFile.readFile();
                     }
@@ -396,12 +399,12 @@ namespace TrackerView
             // a span of 131072^(v/131072)*175+100 samples. Solving for v gives
             // log((span-100)/175)/log(131072)*131072. A span of 63457 samples gives v ≈ 65536. A
             // span of 275 gives v = 0.
-            double sliderValue = (Math.Log((_otdrFile.xMax - _otdrFile.xMin - 100) / 175)) / Math.Log(131072) * 65536 * 2;
+            double sliderValue = (Math.Log(((double)_otdrFile.xMax - _otdrFile.xMin - 100) / 175)) / Math.Log(131072) * 65536 * 2;
 
             // A span of 275 samples or less makes the logarithm argument 1 or less. At exactly
-            // zero inside the log the result is negative infinity, so the infinities are pinned to
-            // the slider ends instead of being assigned.
-            if (sliderValue == double.NegativeInfinity)
+            // zero inside the log the result is negative infinity, and below zero (a span under
+            // 100) it is NaN, so these are pinned to the slider ends instead of being assigned.
+            if (sliderValue == double.NegativeInfinity || double.IsNaN(sliderValue))
                 RangeSlider.Value = RangeSlider.Minimum;
             else if (sliderValue == double.PositiveInfinity)
                 RangeSlider.Value = RangeSlider.Maximum;
@@ -426,9 +429,9 @@ namespace TrackerView
 
         private void setTickMarkRange(bool animated)
         {
-            // When the flag is true the distance ruler is set directly through VisibleRange. When
-            // it is false it goes through AnimatedVisibleRange.
-            if (animated)
+            // When the flag is false the distance ruler is set directly through VisibleRange. When
+            // it is true it goes through AnimatedVisibleRange, as the sample axis does.
+            if (!animated)
             {
                 if (!CurrentUnits)
                 {
@@ -486,24 +489,27 @@ namespace TrackerView
                 sum += _otdrFile.LogWaveform[i];
             }
 
-            // now do the middle - slide the window along the waveform.
+            // now do the middle - slide the window along the waveform. The window of output i
+            // ends at i + half_width, so an odd width is centred on i; the outputs before the
+            // first full window take its average.
             for (int i = 0; i < fileLength; i++)
             {
                 // Writes every index 0..fileLength-1. The display only plots
                 // half..fileLength-half, and the noise-floor and start-position routines read the
                 // edges too.
                 _otdrFile.MovingAverageWaveform[i] = sum / _otdrFile.MovingAverageFilterSize;
-                if (i + _otdrFile.MovingAverageFilterSize < fileLength)
+                if (i + half_width + 1 >= _otdrFile.MovingAverageFilterSize && i + half_width + 1 < fileLength)
                 {
-                    sum -= _otdrFile.LogWaveform[i];
-                    sum += _otdrFile.LogWaveform[i + _otdrFile.MovingAverageFilterSize];
+                    sum -= _otdrFile.LogWaveform[i + half_width + 1 - _otdrFile.MovingAverageFilterSize];
+                    sum += _otdrFile.LogWaveform[i + half_width + 1];
                 }
             }
 
-            // now the back edge.
+            // now the back edge: the window stops at the last sample, so each step only drops its
+            // first sample.
             for (uint i = fileLength - half_width; i < fileLength; i++)
             {
-                sum -= _otdrFile.LogWaveform[i - half_width];
+                sum -= _otdrFile.LogWaveform[i + half_width - _otdrFile.MovingAverageFilterSize];
                 _otdrFile.MovingAverageWaveform[i] = sum / (_otdrFile.MovingAverageFilterSize - half_width + fileLength - i - 1);
             }
         }
@@ -1674,6 +1680,7 @@ namespace TrackerView
             Sub4.Content = "";
             Sub5.Content = "";
             Sub6.Content = "";
+            Sub7.Content = "";
 
             if (TopMenuSelection == TopVGain)
             {
@@ -1897,9 +1904,9 @@ namespace TrackerView
             myLayout.PulseLabel.Text = (this.FindResource("PulseLabel") as string) + string.Format(": {0} ns", _otdrFile.FileSettings.PulseWidth);
 
             int intTemp2 = TrackerView.Properties.Settings.Default.VOPFormat;
-            // Prints the raw IOR with a percent sign. The VOPFormat setting read above is not
-            // applied.
-            myLayout.VOPLabel.Text = string.Format("IOR: {0:0.00}%", _otdrFile.FileSettings.IOR);
+            // Prints the IOR as the IoR button shows it. The VOPFormat setting read above is for
+            // a velocity of propagation and is not applied to an index.
+            myLayout.VOPLabel.Text = string.Format("IOR: {0:0.00}", _otdrFile.FileSettings.IOR);
 
             myLayout.VGainLabel.Text = (this.FindResource("VGainLabel") as string) + ": " + TopVGainL2.Text;
 
@@ -1933,7 +1940,7 @@ namespace TrackerView
             myLayout.PulseLabel.Text = (this.FindResource("PulseLabel") as string) + string.Format(": {0} ns", _otdrFile.FileSettings.PulseWidth);
 
             int intTemp2 = TrackerView.Properties.Settings.Default.VOPFormat;
-            myLayout.VOPLabel.Text = string.Format("IOR: {0:0.00}%", _otdrFile.FileSettings.IOR);
+            myLayout.VOPLabel.Text = string.Format("IOR: {0:0.00}", _otdrFile.FileSettings.IOR);
 
             myLayout.VGainLabel.Text = (this.FindResource("VGainLabel") as string) + ": " + TopVGainL2.Text;
 
@@ -2133,9 +2140,9 @@ namespace TrackerView
         private void MAFilterTextChanged(object sender, TextChangedEventArgs args)
         {
             uint filterSize;
-            // Stores the width only when the text parses as an unsigned integer. Nothing is
-            // recomputed until Set Filter is pressed.
-            if (uint.TryParse(TextBox_MA_Filter.Text, out filterSize))
+            // Stores the width only when the text parses as an unsigned integer from 1 to the
+            // trace's sample count. Nothing is recomputed until Set Filter is pressed.
+            if (uint.TryParse(TextBox_MA_Filter.Text, out filterSize) && filterSize >= 1 && filterSize <= _otdrFile.FileSettings.FileSize_Samples)
                 _otdrFile.MovingAverageFilterSize = filterSize;
         }
 

@@ -283,7 +283,7 @@ namespace TrackerView
             int waveformdatapt = 0;
             int Base64Dataonce = 0;
 
-            FileStream OTDR_File = File.Open(filepath, FileMode.Open);
+            using FileStream OTDR_File = File.OpenRead(filepath);
             XmlReaderSettings readerSettings = new XmlReaderSettings();
             using (XmlReader r = XmlReader.Create(OTDR_File, readerSettings))
             {
@@ -399,7 +399,9 @@ namespace TrackerView
                                 StandardDeviation = new double[FileSettings.FileSize_Samples];
                                 break;
                             case XML_SampleResolution:
-                                FileSettings.SampleResolution = Double.Parse(r.ReadString());
+                                // Read with the invariant culture, as it is written; a decimal
+                                // comma, as older saves wrote under some locales, reads as a point.
+                                FileSettings.SampleResolution = Double.Parse(r.ReadString().Replace(",", "."), CultureInfo.InvariantCulture);
                                 break;
                             case XML_StartingDisplaySample:
                                 StartingDisplaySample = UInt32.Parse(r.ReadString());
@@ -426,10 +428,10 @@ namespace TrackerView
             if ((RawWaveform != null) && (RawWaveform.Length != 0))
             {
                 // The output path is filepath with ".csv" appended, for example "trace.xml"
-                // becomes "trace.xml.csv". One raw sample is written per line, without the count
-                // line that readCSVFile expects first.
-                StreamWriter file = new StreamWriter(filepath + ".csv");
-                for (int index = 0; index < FileSettings.FileSize_Samples; index++)
+                // becomes "trace.xml.csv". One raw sample is written per line, up to the count or
+                // the array's length, without the count line that readCSVFile expects first.
+                using StreamWriter file = new StreamWriter(filepath + ".csv");
+                for (int index = 0; index < FileSettings.FileSize_Samples && index < RawWaveform.Length; index++)
                 {
                     file.WriteLine(String.Format("{0}", RawWaveform[index]));
                 }
@@ -460,7 +462,7 @@ namespace TrackerView
             settings.Indent = true;
             settings.IndentChars = "\t";
             settings.NewLineOnAttributes = true;
-            XmlWriter saveFile = XmlWriter.Create(filepath, settings);
+            using XmlWriter saveFile = XmlWriter.Create(filepath, settings);
             saveFile.WriteStartDocument();
             saveFile.WriteStartElement("otdr");
 
@@ -541,7 +543,7 @@ namespace TrackerView
             saveFile.WriteString(String.Format("{0}", StartingDisplaySample));
             saveFile.WriteEndElement();
             saveFile.WriteStartElement(XML_SampleResolution);
-            saveFile.WriteString(String.Format("{0}", FileSettings.SampleResolution));
+            saveFile.WriteString(FileSettings.SampleResolution.ToString(CultureInfo.InvariantCulture));
             saveFile.WriteEndElement();
             saveFile.WriteStartElement(XML_SNumber);
             saveFile.WriteString(SerialNumber);
@@ -564,6 +566,7 @@ namespace TrackerView
             saveFile.WriteEndDocument();
             saveFile.Flush();
             saveFile.Close();
+            success = true;
 
             // The Saved_ fields record the state just written, so they can later be compared with
             // the live values to detect changes.
@@ -637,13 +640,14 @@ namespace TrackerView
             dTemp = peak - base_line;
             double logdTemp = Math.Log10(dTemp);
 
-            // The 0.00001 keeps log10 finite when the baseline is 0.
-            double logBaseline = Math.Log10(base_line + 0.00001); const int gain = 5;
+            // The floor is the value of a sample 0.00001 above the baseline, below that of any
+            // sample above it: the baseline averages 128 samples, so those lie 1/128 or more above.
+            double logBaseline = Math.Log10(0.00001); const int gain = 5;
             for (index = 0; index < index_length; index++)
             {
 
-                // Samples at or below the baseline all get one fixed floor value instead of the log
-                // of a number that is not positive.
+                // Samples at or below the baseline all get the floor instead of the log of a number
+                // that is not positive.
                 if( RawWaveform[index] <= base_line) { LogWaveform[index] = gain * (logBaseline - logdTemp) ; }
                 else
                 {

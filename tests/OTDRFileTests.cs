@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TrackerView;
@@ -94,6 +95,42 @@ namespace TrackerView.Tests
         }
 
         [Fact]
+        public void SampleResolutionKeepsItsPointUnderACommaLocale()
+        {
+            string path = tempPath(".sbk");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                savedTrace(path);
+                Assert.Contains("<SampleResolution>0.25</SampleResolution>", File.ReadAllText(path));
+                Assert.Equal(0.25, read(path).FileSettings.SampleResolution);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+                File.Delete(path);
+                File.Delete(path + ".csv");
+            }
+        }
+
+        [Fact]
+        public void CsvCountBeyondItsArrayExportsTheSamplesHeld()
+        {
+            string path = tempPath(".csv");
+            File.WriteAllLines(path, new[] { "300" }.Concat(Enumerable.Range(0, 300).Select(i => (1000 + i).ToString())));
+            OTDRFile csv = new OTDRFile();
+            csv.filepath = path;
+            csv.RawWaveform = new UInt32[200];
+            csv.readCSVFile();
+
+            Assert.True(csv.exportCSV());
+            Assert.Equal(Enumerable.Range(1000, 200).Select(s => s.ToString()), File.ReadAllLines(path + ".csv"));
+            File.Delete(path);
+            File.Delete(path + ".csv");
+        }
+
+        [Fact]
         public void CsvReadAndConvertedLikeTheViewsLoad()
         {
             // Count line 300 but only 290 samples: peak 1010 at 3, baseline 10 (samples 129..256),
@@ -115,7 +152,7 @@ namespace TrackerView.Tests
             Assert.Equal(samples, csv.RawWaveform.Take(290));
             Assert.Equal(0.0, csv.LogWaveform[3], 9);
             Assert.Equal(-5.0, csv.LogWaveform[260], 9);
-            double floor = 5 * (Math.Log10(10.00001) - 3);
+            double floor = 5 * (Math.Log10(0.00001) - 3);
             Assert.Equal(floor, csv.LogWaveform[270], 9);
             // Samples equal to the baseline get the floor too, not log10(0)
             Assert.Equal(floor, csv.LogWaveform[200], 9);
