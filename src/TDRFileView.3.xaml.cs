@@ -206,9 +206,9 @@ namespace TrackerView
 
             // Maps the visible width back onto the range slider's log scale: width minus 100 over
             // 175, log base 131072, times 131072. Example: a width of 275 samples gives log(1) =
-            // 0, so the slider sits at 0. A width of 100 or less makes the log argument zero or
-            // negative, so the result is -Infinity or NaN.
-            double zoom = Math.Log((_tdrFile.xMax - _tdrFile.xMin - 100) / 175.0) / Math.Log(131072) * 65536 * 2; // To update the scales
+            // 0, so the slider sits at 0. A width of 100 or less makes the log argument zero, so
+            // the result is -Infinity.
+            double zoom = Math.Log(Math.Max(0, _tdrFile.xMax - _tdrFile.xMin - 100) / 175.0) / Math.Log(131072) * 65536 * 2; // To update the scales
 
             // Infinite results are clamped to the slider's ends. NaN fails both tests and is
             // assigned as it stands.

@@ -333,7 +333,7 @@ namespace TrackerView
 				// The slider is logarithmic in (width − 100)/175.
 				// Example: a width of 275 gives a quotient of 1, log 0, slider 0. When the
 				// quotient is 0 the log is −∞, so the slider goes to Minimum.
-				double logWidth = (Math.Log((_tdrFile.xMax - _tdrFile.xMin - 100) / 175.0) / (Math.Log(131072)) * 65536 * 2);
+				double logWidth = (Math.Log(Math.Max(0, _tdrFile.xMax - _tdrFile.xMin - 100) / 175.0) / (Math.Log(131072)) * 65536 * 2);
 
 				if (double.IsNegativeInfinity(logWidth))
 					RangeSlider.Value = RangeSlider.Minimum;
