@@ -201,20 +201,20 @@ namespace TrackerView
             {
                 // VOPFormat 2 shows each cable as half its propagation speed (V/2) instead of a
                 // percentage; any other value shows the percentage.
-                if (TrackerView.Properties.Settings.Default.VOPFormat == 2)
+                if (TrackerView.Properties.Settings.Default.VOPFormat == (int)VOPFormatType.VELFACT)
                 {
-                    double LocalVnVcRatio = 0.0;
+                    double vOver2 = 0.0;
                     // 299.792458 is the speed of light in metres per microsecond and 983.57105643
                     // in feet per microsecond, so CurrentUnits true gives metres and false gives
                     // feet. For example, 85% gives 85 * 299.792458 * 0.5 / 100 = 127.4 m/us, or
                     // 418.0 ft/us.
                     if (CurrentUnits)
-                        LocalVnVcRatio = VOP_Cable_VOPs[index] * 299.792458 * 0.5 / 100.0;
+                        vOver2 = VOP_Cable_VOPs[index] * 299.792458 * 0.5 / 100.0;
                     else
-                        LocalVnVcRatio = VOP_Cable_VOPs[index] * 983.57105643 * 0.5 / 100.0;                    
+                        vOver2 = VOP_Cable_VOPs[index] * 983.57105643 * 0.5 / 100.0;                    
                     // "{0:0}" rounds V/2 to a whole number, so the 127.4 from the example above is
                     // shown as "V/2 127".
-                    Settings_Cables[index] = String.Format("V/2 {0:0} - {1}", LocalVnVcRatio,cables[index]);
+                    Settings_Cables[index] = String.Format("V/2 {0:0} - {1}", vOver2,cables[index]);
                 }
                 else
                     Settings_Cables[index] = String.Format("{0}% - {1}", VOP_Cable_VOPs[index], cables[index]);

@@ -20,7 +20,7 @@ namespace TrackerView
 		/// </summary>
 		public void updateZoomLabels(bool all)
 		{
-			string str2, str3;
+			string distance2, distance3;
 			if (all || _tdrFile.SelectedCusor == 1)
 			{
 				// Sample offsets from cursor 1 become distance: samples × CurrentLightConstant ×
@@ -33,25 +33,25 @@ namespace TrackerView
 				if (!CurrentUnits)
 				{
 					Zoom1DistanceLabel.Text = "0ft";
-					str2 = string.Format("{0:0.##}ft", LightConstantFeet *
+					distance2 = string.Format("{0:0.##}ft", LightConstantFeet *
 						_tdrFile.VOP * (_tdrFile.Cursor2x - _tdrFile.Cursor1x));
-					str3 = string.Format("{0:0.##}ft", LightConstantFeet *
+					distance3 = string.Format("{0:0.##}ft", LightConstantFeet *
 						_tdrFile.VOP * (_tdrFile.Cursor3x - _tdrFile.Cursor1x));
 				}
 				else
 				{
-					str2 = string.Format("{0:0.##}m", LightConstantMeters *
+					distance2 = string.Format("{0:0.##}m", LightConstantMeters *
 						_tdrFile.VOP * (_tdrFile.Cursor2x - _tdrFile.Cursor1x));
-					str3 = string.Format("{0:0.##}m", LightConstantMeters *
+					distance3 = string.Format("{0:0.##}m", LightConstantMeters *
 						_tdrFile.VOP * (_tdrFile.Cursor3x - _tdrFile.Cursor1x));
 					Zoom1DistanceLabel.Text = "0m";
 				}
 
 				Zoom1Distance_Minimized.Text = Zoom1DistanceLabel.Text;
-				Zoom2Distance_Minimized.Text = str2;
-				Zoom3Distance_Minimized.Text = str3;
-				Zoom2DistanceLabel.Text = str2;
-				Zoom3DistanceLabel.Text = str3;
+				Zoom2Distance_Minimized.Text = distance2;
+				Zoom3Distance_Minimized.Text = distance3;
+				Zoom2DistanceLabel.Text = distance2;
+				Zoom3DistanceLabel.Text = distance3;
 
 				string db2, db3;
 
@@ -66,14 +66,14 @@ namespace TrackerView
 			else if (_tdrFile.SelectedCusor == 2)
 			{
 				if (!CurrentUnits)
-					str2 = string.Format("{0:0.##}ft", LightConstantFeet *
+					distance2 = string.Format("{0:0.##}ft", LightConstantFeet *
 						_tdrFile.VOP * (_tdrFile.Cursor2x - _tdrFile.Cursor1x));
 				else
-					str2 = string.Format("{0:0.##}m", LightConstantMeters *
+					distance2 = string.Format("{0:0.##}m", LightConstantMeters *
 						_tdrFile.VOP * (_tdrFile.Cursor2x - _tdrFile.Cursor1x));
 
-				Zoom2Distance_Minimized.Text = str2;
-				Zoom2DistanceLabel.Text = str2;
+				Zoom2Distance_Minimized.Text = distance2;
+				Zoom2DistanceLabel.Text = distance2;
 
 				string db2;
 
@@ -84,14 +84,14 @@ namespace TrackerView
 			else if (_tdrFile.SelectedCusor == 3)
 			{
 				if (!CurrentUnits)
-					str3 = string.Format("{0:0.##}ft", LightConstantFeet *
+					distance3 = string.Format("{0:0.##}ft", LightConstantFeet *
 						_tdrFile.VOP * (_tdrFile.Cursor3x - _tdrFile.Cursor1x));
 				else
-					str3 = string.Format("{0:0.##}m", LightConstantMeters *
+					distance3 = string.Format("{0:0.##}m", LightConstantMeters *
 						_tdrFile.VOP * (_tdrFile.Cursor3x - _tdrFile.Cursor1x));
 
-				Zoom3Distance_Minimized.Text = str3;
-				Zoom3DistanceLabel.Text = str3;
+				Zoom3Distance_Minimized.Text = distance3;
+				Zoom3DistanceLabel.Text = distance3;
 
 				string db3;
 
@@ -108,11 +108,11 @@ namespace TrackerView
 		/// </summary>
 		private double dBRLCursor(int startLocation, int cursor)
 		{
-			int searchSize_yMin, ref_yMin,
-				searchLocation_yMin = 0, yMin = 0,
-				ref_yMax,
-				searchLocation_yMax = 0, yMax = 0;
-			bool yMnotyMax = false;
+			int largestDeviation, rise,
+				maxRiseLocation = 0, maxRise = 0,
+				fall,
+				maxFallLocation = 0, maxFall = 0;
+			bool riseIsLarger = false;
 
 			// Window length per pulse setting, indexed by currentPulse, so currentPulse must stay
 			// within 0..8.
@@ -127,83 +127,83 @@ namespace TrackerView
 			{
 				if (_tdrFile.waveformSamples[_tdrFile.currentPulse, i] >= _tdrFile.waveformSamples[_tdrFile.currentPulse, startLocation])
 				{
-					ref_yMin = _tdrFile.waveformSamples[_tdrFile.currentPulse, i] -
+					rise = _tdrFile.waveformSamples[_tdrFile.currentPulse, i] -
 						_tdrFile.waveformSamples[_tdrFile.currentPulse, startLocation];
-					if (ref_yMin > yMin)
+					if (rise > maxRise)
 					{
-						searchLocation_yMin = i;
-						yMin = ref_yMin;
+						maxRiseLocation = i;
+						maxRise = rise;
 					}
 				}
 				else if (_tdrFile.waveformSamples[_tdrFile.currentPulse, i] <
 					_tdrFile.waveformSamples[_tdrFile.currentPulse, startLocation])
 				{
-					ref_yMax = _tdrFile.waveformSamples[_tdrFile.currentPulse, startLocation] -
+					fall = _tdrFile.waveformSamples[_tdrFile.currentPulse, startLocation] -
 						_tdrFile.waveformSamples[_tdrFile.currentPulse, i];
-					if (ref_yMax > yMax)
+					if (fall > maxFall)
 					{
-						searchLocation_yMax = i;
-						yMax = ref_yMax;
+						maxFallLocation = i;
+						maxFall = fall;
 					}
 				}
 			}
 
 			// On a tie, the rise wins.
-			if (yMin >= yMax)
-				yMnotyMax = true;
+			if (maxRise >= maxFall)
+				riseIsLarger = true;
 			else
-				yMnotyMax = false;
+				riseIsLarger = false;
 
-			if (yMnotyMax)
+			if (riseIsLarger)
 			{
-				searchSize_yMin = yMin;
+				largestDeviation = maxRise;
 				if (dBRefLinesActive)
 				{
 					if (cursor == 2)
 					{
-						Cursor2_dB.X1 = startLocation; Cursor2_dB.X2 = searchLocation_yMin;
+						Cursor2_dB.X1 = startLocation; Cursor2_dB.X2 = maxRiseLocation;
 						// Marker height is measured from the baseline, so it sits at the extreme
 						// sample's level on the baseline-relative trace.
-						Cursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMin] - _tdrFile.baseLine; Cursor2_dB.Y2 = Cursor2_dB.Y1;
+						Cursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxRiseLocation] - _tdrFile.baseLine; Cursor2_dB.Y2 = Cursor2_dB.Y1;
 
-						ZoomCursor2_dB.X1 = startLocation; ZoomCursor2_dB.X2 = searchLocation_yMin;
-						ZoomCursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMin] - _tdrFile.baseLine; ZoomCursor2_dB.Y2 = ZoomCursor2_dB.Y1;
+						ZoomCursor2_dB.X1 = startLocation; ZoomCursor2_dB.X2 = maxRiseLocation;
+						ZoomCursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxRiseLocation] - _tdrFile.baseLine; ZoomCursor2_dB.Y2 = ZoomCursor2_dB.Y1;
 					}
 					else if (cursor == 3)
 					{
-						Cursor3_dB.X1 = startLocation; Cursor3_dB.X2 = searchLocation_yMin;
-						Cursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMin] - _tdrFile.baseLine; Cursor3_dB.Y2 = Cursor3_dB.Y1;
+						Cursor3_dB.X1 = startLocation; Cursor3_dB.X2 = maxRiseLocation;
+						Cursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxRiseLocation] - _tdrFile.baseLine; Cursor3_dB.Y2 = Cursor3_dB.Y1;
 
-						ZoomCursor3_dB.X1 = startLocation; ZoomCursor3_dB.X2 = searchLocation_yMin;
-						ZoomCursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMin] - _tdrFile.baseLine; ZoomCursor3_dB.Y2 = ZoomCursor3_dB.Y1;
+						ZoomCursor3_dB.X1 = startLocation; ZoomCursor3_dB.X2 = maxRiseLocation;
+						ZoomCursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxRiseLocation] - _tdrFile.baseLine; ZoomCursor3_dB.Y2 = ZoomCursor3_dB.Y1;
 					}
 				}
 			}
 			else
 			{
-				searchSize_yMin = yMax;
+				largestDeviation = maxFall;
 				if (dBRefLinesActive)
 				{
 					if (cursor == 2)
 					{
-						Cursor2_dB.X1 = startLocation; Cursor2_dB.X2 = searchLocation_yMax;
-						Cursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMax] - _tdrFile.baseLine; Cursor2_dB.Y2 = Cursor2_dB.Y1;
+						Cursor2_dB.X1 = startLocation; Cursor2_dB.X2 = maxFallLocation;
+						Cursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxFallLocation] - _tdrFile.baseLine; Cursor2_dB.Y2 = Cursor2_dB.Y1;
 
-						ZoomCursor2_dB.X1 = startLocation; ZoomCursor2_dB.X2 = searchLocation_yMax;
-						ZoomCursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMax] - _tdrFile.baseLine; ZoomCursor2_dB.Y2 = ZoomCursor2_dB.Y1;
+						ZoomCursor2_dB.X1 = startLocation; ZoomCursor2_dB.X2 = maxFallLocation;
+						ZoomCursor2_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxFallLocation] - _tdrFile.baseLine; ZoomCursor2_dB.Y2 = ZoomCursor2_dB.Y1;
 					}
 					else if (cursor == 3)
 					{
-						Cursor3_dB.X1 = startLocation; Cursor3_dB.X2 = searchLocation_yMax;
-						Cursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMax] - _tdrFile.baseLine; Cursor3_dB.Y2 = Cursor3_dB.Y1;
+						Cursor3_dB.X1 = startLocation; Cursor3_dB.X2 = maxFallLocation;
+						Cursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxFallLocation] - _tdrFile.baseLine; Cursor3_dB.Y2 = Cursor3_dB.Y1;
 
-						ZoomCursor3_dB.X1 = startLocation; ZoomCursor3_dB.X2 = searchLocation_yMax;
-						ZoomCursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, searchLocation_yMax] - _tdrFile.baseLine; ZoomCursor3_dB.Y2 = ZoomCursor3_dB.Y1;
+						ZoomCursor3_dB.X1 = startLocation; ZoomCursor3_dB.X2 = maxFallLocation;
+						ZoomCursor3_dB.Y1 = _tdrFile.waveformSamples[_tdrFile.currentPulse, maxFallLocation] - _tdrFile.baseLine; ZoomCursor3_dB.Y2 = ZoomCursor3_dB.Y1;
 					}
 				}
 			}
 
-			return dBLookUp(pulsePeak, searchSize_yMin);
+			return dBLookUp(pulsePeak, largestDeviation);
 		}
 		/// <summary>
 		/// Gives 20·log10(Vo/Vr) in dB, clamped at 0. Example: a peak of 1000 and a deviation of
@@ -250,19 +250,19 @@ namespace TrackerView
 		/// becomes 1000 samples. The view and cursors are then shifted by the difference between
 		/// the two pulses' left edges.
 		/// </summary>
-		private void adjustForNewResolution(RepeatButton buttonPressed, int currentPulse)
+		private void adjustForNewResolution(RepeatButton buttonPressed, int previousPulse)
 		{
 			int edge_location = _tdrFile.Pulse_Left_Edge[0], x_vis_range = _tdrFile.xMax - _tdrFile.xMin,
-				testOffset = 0, pulseEdgeOffset = 0;
-			double cursor1range = _tdrFile.Cursor2x - _tdrFile.Cursor1x,
-				cursor2range = _tdrFile.Cursor3x - _tdrFile.Cursor1x,
+				edgeShift = 0, pulseEdgeOffset = 0;
+			double cursor2Spacing = _tdrFile.Cursor2x - _tdrFile.Cursor1x,
+				cursor3Spacing = _tdrFile.Cursor3x - _tdrFile.Cursor1x,
 				currentNsecResolution = _tdrFile.nSecResolution,
 				resolutionDesired = 0.5,			// the desired resolution will be tested against the current resolution to determine if the display needs to be changed
 				scaleFactor = 1.0;					// the ratio of the new resolution to the old - used to adjust certain features such as zoom window size and zoom/pan cursors
 
-			if (_tdrFile.InstrumentType == 3 || _tdrFile.InstrumentType == 4)
+			if (_tdrFile.InstrumentType == (int)TDRFile.InstrumentTypeEnum.InstrumentType_TeleTracker || _tdrFile.InstrumentType == (int)TDRFile.InstrumentTypeEnum.InstrumentType_TeleTrackerPro)
 			{
-				pulseEdgeOffset = _tdrFile.Pulse_Left_Edge[currentPulse];
+				pulseEdgeOffset = _tdrFile.Pulse_Left_Edge[previousPulse];
 
 				if (buttonPressed == Sub1 || buttonPressed == Sub2)
 				{
@@ -280,9 +280,9 @@ namespace TrackerView
 					resolutionDesired = 2.0;
 				}
 			}
-			else if (_tdrFile.InstrumentType == 6)
+			else if (_tdrFile.InstrumentType == (int)TDRFile.InstrumentTypeEnum.InstrumentType_Pro_V3)
 			{
-				pulseEdgeOffset = _tdrFile.Pulse_Left_Edge[currentPulse];
+				pulseEdgeOffset = _tdrFile.Pulse_Left_Edge[previousPulse];
 
 				if (buttonPressed == Sub1 || buttonPressed == Sub2 || buttonPressed == Sub3 || buttonPressed == Sub4)
 				{
@@ -308,23 +308,23 @@ namespace TrackerView
 				{
 					scaleFactor = resolutionDesired / currentNsecResolution;
 					x_vis_range = (int)(x_vis_range / scaleFactor);
-					cursor1range /= scaleFactor;
-					cursor2range /= scaleFactor;
+					cursor2Spacing /= scaleFactor;
+					cursor3Spacing /= scaleFactor;
 				}
 				else
 				{
 					scaleFactor = currentNsecResolution / resolutionDesired;
 					x_vis_range = (int)(x_vis_range * scaleFactor);
-					cursor1range *= scaleFactor;
-					cursor2range *= scaleFactor;
+					cursor2Spacing *= scaleFactor;
+					cursor3Spacing *= scaleFactor;
 				}
 
-				testOffset = edge_location - pulseEdgeOffset;
+				edgeShift = edge_location - pulseEdgeOffset;
 
-				_tdrFile.xMin += testOffset;
+				_tdrFile.xMin += edgeShift;
 				_tdrFile.xMax = _tdrFile.xMin + x_vis_range;
 
-				SampleAxis.VisibleRange = new DoubleRange((double)_tdrFile.xMin, (double)_tdrFile.xMax);
+				SampleAxis.VisibleRange = new DoubleRange(_tdrFile.xMin, _tdrFile.xMax);
 
 				// Clears the flag before the slider is set, so that setting the slider does not
 				// feed back into the range.
@@ -344,9 +344,9 @@ namespace TrackerView
 
 				// Cursors 2 and 3 are rebuilt from cursor 1 plus the rescaled spacing, keeping
 				// them in step with cursor 1 after the shift.
-				_tdrFile.Cursor1x += testOffset;
-				_tdrFile.Cursor2x = _tdrFile.Cursor1x + (int)cursor1range;
-				_tdrFile.Cursor3x = _tdrFile.Cursor1x + (int)cursor2range;
+				_tdrFile.Cursor1x += edgeShift;
+				_tdrFile.Cursor2x = _tdrFile.Cursor1x + (int)cursor2Spacing;
+				_tdrFile.Cursor3x = _tdrFile.Cursor1x + (int)cursor3Spacing;
 
 				Cursor1.X1 = _tdrFile.Cursor1x;
 				Cursor2.X1 = _tdrFile.Cursor2x;
@@ -370,23 +370,23 @@ namespace TrackerView
 		/// </summary>
 		private void FindPulseStartPosition(int pulse)
 		{
-			int baseline = _tdrFile.waveformSamples[pulse, 0], baseFound = 0;
+			int baseline = _tdrFile.waveformSamples[pulse, 0], edgePosition = 0;
 
 			for (int i = 1600; i < 2000; i++)
 			{
 				if (_tdrFile.waveformSamples[pulse, i] > (baseline + 50))
 				{
-					baseFound = i;
+					edgePosition = i;
 					break;
 				}
 			}
 
-			if (pulse == 0)
-				Pulse_Left_Edge_at05nsres = baseFound;
-			else if (pulse == 2)
-				Pulse_Left_Edge_at1nsres = baseFound;
-			else if (pulse == 4)
-				Pulse_Left_Edge_at2nsres = baseFound;
+			if (pulse == PulseProfile.NAR)
+				Pulse_Left_Edge_at05nsres = edgePosition;
+			else if (pulse == PulseProfile.MED)
+				Pulse_Left_Edge_at1nsres = edgePosition;
+			else if (pulse == PulseProfile.WIDE)
+				Pulse_Left_Edge_at2nsres = edgePosition;
 		}
 		private void FindBaseLineValueAndPeak()
 		{
@@ -421,17 +421,17 @@ namespace TrackerView
 
 				int vopDisplay = Settings.Default.VOPFormat;
 
-				if (vopDisplay == 0)
+				if (vopDisplay == (int)VOPFormatType.PERCENTINT)
 				{
 					_tdrFile.VOP -= VOPincrementer;
 					TopVOP.Content = string.Format("VOP\n{0:0}%", _tdrFile.VOP);
 				}
-				else if (vopDisplay == 1)
+				else if (vopDisplay == (int)VOPFormatType.PERCENTDEC)
 				{
 					_tdrFile.VOP -= VOPincrementer;
 					TopVOP.Content = string.Format("VOP\n{0:0.#}%", _tdrFile.VOP);
 				}
-				else if (vopDisplay == 2)
+				else if (vopDisplay == (int)VOPFormatType.VELFACT)
 				{
 					// In V/2 mode the user steps half the propagation speed, and VOP is derived
 					// from it. 149.896229 and 491.785528215 are half the speed of light in metres
@@ -458,17 +458,17 @@ namespace TrackerView
 
 				int vopDisplay = Settings.Default.VOPFormat;
 
-				if (vopDisplay == 0)
+				if (vopDisplay == (int)VOPFormatType.PERCENTINT)
 				{
 					_tdrFile.VOP += VOPincrementer;
 					TopVOP.Content = string.Format("VOP\n{0:0}%", _tdrFile.VOP);
 				}
-				else if (vopDisplay == 1)
+				else if (vopDisplay == (int)VOPFormatType.PERCENTDEC)
 				{
 					_tdrFile.VOP += VOPincrementer;
 					TopVOP.Content = string.Format("VOP\n{0:0.#}%", _tdrFile.VOP);
 				}
-				else if (vopDisplay == 2)
+				else if (vopDisplay == (int)VOPFormatType.VELFACT)
 				{
 					_tdrFile.vOver2 += VOPincrementer;
 
@@ -543,8 +543,8 @@ namespace TrackerView
 							// Zoom windows are ±100 samples around cursor 1 and ±150 around
 							// cursors 2 and 3. Overlay windows are shifted by each overlay's
 							// pulseEdgeOffset so aligned traces line up.
-							SampleAxisZoom1.VisibleRange = new DoubleRange((double)(_tdrFile.Cursor1x - 100),
-								(double)(_tdrFile.Cursor1x + 100));
+							SampleAxisZoom1.VisibleRange = new DoubleRange(_tdrFile.Cursor1x - 100,
+								_tdrFile.Cursor1x + 100);
 
 							foreach (var overlayFile in OverlayFiles)
 							{
@@ -559,8 +559,8 @@ namespace TrackerView
 							Cursor2.X1 = xCoord;
 							Cursor2.X2 = xCoord;
 
-							SampleAxisZoom2.VisibleRange = new DoubleRange((double)(_tdrFile.Cursor2x - 150),
-								(double)(_tdrFile.Cursor2x + 150));
+							SampleAxisZoom2.VisibleRange = new DoubleRange(_tdrFile.Cursor2x - 150,
+								_tdrFile.Cursor2x + 150);
 
 							foreach (var overlayFile in OverlayFiles)
 							{
@@ -575,8 +575,8 @@ namespace TrackerView
 							Cursor3.X1 = xCoord;
 							Cursor3.X2 = xCoord;
 
-							SampleAxisZoom3.VisibleRange = new DoubleRange((double)(_tdrFile.Cursor3x - 150),
-								(double)(_tdrFile.Cursor3x + 150));
+							SampleAxisZoom3.VisibleRange = new DoubleRange(_tdrFile.Cursor3x - 150,
+								_tdrFile.Cursor3x + 150);
 
 							foreach (var overlayFile in OverlayFiles)
 							{
@@ -624,8 +624,8 @@ namespace TrackerView
 						Cursor1.X1 = xCoord;
 						Cursor1.X2 = xCoord;
 
-						SampleAxisZoom1.VisibleRange = new DoubleRange((double)(_tdrFile.Cursor1x - 100),
-							(double)(_tdrFile.Cursor1x + 100));
+						SampleAxisZoom1.VisibleRange = new DoubleRange(_tdrFile.Cursor1x - 100,
+							_tdrFile.Cursor1x + 100);
 
 						foreach (var overlayFile in OverlayFiles)
 						{
@@ -641,8 +641,8 @@ namespace TrackerView
 						Cursor2.X1 = xCoord;
 						Cursor2.X2 = xCoord;
 
-						SampleAxisZoom2.VisibleRange = new DoubleRange((double)(_tdrFile.Cursor2x - 150),
-							(double)(_tdrFile.Cursor2x + 150));
+						SampleAxisZoom2.VisibleRange = new DoubleRange(_tdrFile.Cursor2x - 150,
+							_tdrFile.Cursor2x + 150);
 
 						foreach (var overlayFile in OverlayFiles)
 						{
@@ -658,8 +658,8 @@ namespace TrackerView
 						Cursor3.X1 = xCoord;
 						Cursor3.X2 = xCoord;
 
-						SampleAxisZoom3.VisibleRange = new DoubleRange((double)(_tdrFile.Cursor3x - 150),
-							(double)(_tdrFile.Cursor3x + 150));
+						SampleAxisZoom3.VisibleRange = new DoubleRange(_tdrFile.Cursor3x - 150,
+							_tdrFile.Cursor3x + 150);
 
 						foreach (var overlayFile in OverlayFiles)
 						{

@@ -204,7 +204,7 @@ namespace TrackerView
         {
             bool updatePulse = true;
 
-            RepeatButton current = SubMenuSelection;
+            RepeatButton previousSelection = SubMenuSelection;
 
             // Re-pressing the selected button does nothing, except on the HPos arrows and VOP
             // steps, which are repeat actions and have to act on every press.
@@ -216,7 +216,7 @@ namespace TrackerView
             {
                 // The old pulse index is kept so adjustForNewResolution can rescale from the
                 // previous pulse width to the new one.
-                int tmp = _tdrFile.currentPulse;
+                int previousPulse = _tdrFile.currentPulse;
                 // A button only selects a pulse width that exists in the file; pressing one past
                 // numberOfPulseWidths clears updatePulse, so the highlight below stays where it
                 // was.
@@ -230,7 +230,7 @@ namespace TrackerView
                 else if (SubMenuSelection == Sub8 && _tdrFile.numberOfPulseWidths > 7) _tdrFile.currentPulse = 7;
                 else if (SubMenuSelection == Sub9 && _tdrFile.numberOfPulseWidths > 8) _tdrFile.currentPulse = 8;
                 else updatePulse = false;
-                if (updatePulse) adjustForNewResolution(SubMenuSelection, tmp);
+                if (updatePulse) adjustForNewResolution(SubMenuSelection, previousPulse);
 
                 // Changing the pulse width ends any running auto search and restores its button
                 // label.
@@ -326,18 +326,15 @@ namespace TrackerView
                 {
                     // Each format button writes the setting only when it changes it, and reloads
                     // after saving so later reads see the stored value.
-                    int m = Properties.Settings.Default.VOPFormat;//change format
-                    if (m != (int)VOPFormatType.VELFACT) { Properties.Settings.Default.VOPFormat = (int)VOPFormatType.VELFACT; Properties.Settings.Default.Save(); Properties.Settings.Default.Reload(); }
+                    if (Properties.Settings.Default.VOPFormat != (int)VOPFormatType.VELFACT) { Properties.Settings.Default.VOPFormat = (int)VOPFormatType.VELFACT; Properties.Settings.Default.Save(); Properties.Settings.Default.Reload(); }
                 }
                 else if (SubMenuSelection == Sub2)
                 {
-                    int m = Properties.Settings.Default.VOPFormat;//change format
-                    if (m != (int)VOPFormatType.PERCENTINT) { Properties.Settings.Default.VOPFormat = (int)VOPFormatType.PERCENTINT; Properties.Settings.Default.Save(); Properties.Settings.Default.Reload(); }
+                    if (Properties.Settings.Default.VOPFormat != (int)VOPFormatType.PERCENTINT) { Properties.Settings.Default.VOPFormat = (int)VOPFormatType.PERCENTINT; Properties.Settings.Default.Save(); Properties.Settings.Default.Reload(); }
                 }
                 else if (SubMenuSelection == Sub3)
                 {
-                    int m = Properties.Settings.Default.VOPFormat;//change format
-                    if (m != (int)VOPFormatType.PERCENTDEC) { Properties.Settings.Default.VOPFormat = (int)VOPFormatType.PERCENTDEC; Properties.Settings.Default.Save(); Properties.Settings.Default.Reload(); }
+                    if (Properties.Settings.Default.VOPFormat != (int)VOPFormatType.PERCENTDEC) { Properties.Settings.Default.VOPFormat = (int)VOPFormatType.PERCENTDEC; Properties.Settings.Default.Save(); Properties.Settings.Default.Reload(); }
                 }
                 else if (SubMenuSelection == Sub4)
                 {
@@ -359,16 +356,16 @@ namespace TrackerView
                         {
                             SetModified();
                             _tdrFile.VOP = dialog.VOPSelected;
-                            int nn = Properties.Settings.Default.VOPFormat;
-                            if (nn == (int)VOPFormatType.PERCENTINT)
+                            int vopFormat = Properties.Settings.Default.VOPFormat;
+                            if (vopFormat == (int)VOPFormatType.PERCENTINT)
                             {
                                 TopVOP.Content = string.Format("VOP\n{0:0}%", _tdrFile.VOP);
                             }
-                            else if (nn == (int)VOPFormatType.PERCENTDEC)
+                            else if (vopFormat == (int)VOPFormatType.PERCENTDEC)
                             {
                                 TopVOP.Content = string.Format("VOP\n{0:0.#}%", _tdrFile.VOP);
                             }
-                            else if (nn == (int)VOPFormatType.VELFACT)
+                            else if (vopFormat == (int)VOPFormatType.VELFACT)
                             {
                                 // V/2 is half the propagation speed: VOP percent of 299.792458
                                 // (metric) or 983.57105643 (imperial). For example VOP 66 in
@@ -395,16 +392,16 @@ namespace TrackerView
                     {
                         SetModified();
                         _tdrFile.VOP = dialog.VOPSelected;
-                        int n = Properties.Settings.Default.VOPFormat;
-                        if (n == (int)VOPFormatType.PERCENTINT)
+                        int vopFormat = Properties.Settings.Default.VOPFormat;
+                        if (vopFormat == (int)VOPFormatType.PERCENTINT)
                         {
                             TopVOP.Content = string.Format("VOP\n{0:0}%", _tdrFile.VOP);
                         }
-                        else if (n == (int)VOPFormatType.PERCENTDEC)
+                        else if (vopFormat == (int)VOPFormatType.PERCENTDEC)
                         {
                             TopVOP.Content = string.Format("VOP\n{0:0.#}%", _tdrFile.VOP);
                         }
-                        else if (n == (int)VOPFormatType.VELFACT)
+                        else if (vopFormat == (int)VOPFormatType.VELFACT)
                         {
                             if (CurrentUnits)
                                 _tdrFile.vOver2 = (_tdrFile.VOP * 299.792458 * 0.5) / 100.0;
@@ -423,8 +420,8 @@ namespace TrackerView
             // that was refused also keeps the old highlight.
             if ((TopMenuSelection != TopHPos) && (TopMenuSelection != TopVOP) && (updatePulse))
             {
-                current.Background = System.Windows.Media.Brushes.Gray;
-                SubMenuSelection.Background = new SolidColorBrush(Color.FromRgb((byte)80, (byte)80, (byte)80));
+                previousSelection.Background = System.Windows.Media.Brushes.Gray;
+                SubMenuSelection.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
             }
         }
     }

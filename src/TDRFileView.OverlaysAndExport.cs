@@ -13,7 +13,6 @@ using System.Printing;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
@@ -21,7 +20,7 @@ using Image = System.Windows.Controls.Image;
 
 namespace TrackerView
 {
-    public partial class TDRFileView : UserControl, IComponentConnector {
+    public partial class TDRFileView : UserControl {
 
         private void OnCloseOverlay(object sender, RoutedEventArgs e)
         {
@@ -288,31 +287,30 @@ namespace TrackerView
             // An overlay is shown only at the same pulse width as the main file. Null is returned
             // when the overlay file has no matching width.
             int currentPulseValue = _tdrFile.pulseValues[_tdrFile.currentPulse];
-            int overlayFileIndex = -1;
+            int overlayPulseIndex = -1;
             for (int i = 0; i < overlayTDRFile.numberOfPulseWidths; i++)
             {
                 if (currentPulseValue == overlayTDRFile.pulseValues[i])
                 {
-                    overlayFileIndex = i;
+                    overlayPulseIndex = i;
                     break;
                 }
             }
 
-            if (overlayFileIndex >= 0)
+            if (overlayPulseIndex >= 0)
             {
                 // XyDataSeries requires double inputs.  Therefore, cast integers as doubles
                 XyDataSeries<double, double> ds = new XyDataSeries<double, double>();
-                int baseline = 0;
                 int sum = 0;
 
                 // Compute the average value of the last 150 samples
                 for (int i = 1500; i < 1650; i++)
-                    sum += overlayTDRFile.waveformSamples[overlayFileIndex, i];
+                    sum += overlayTDRFile.waveformSamples[overlayPulseIndex, i];
                 overlayTDRFile.baseLine = sum / 150;
 
                 // Subtract the baseline from the waveform sample values
                 for (int i = 0; i < overlayTDRFile.waveformSamples.GetLength(1) - 1; i++) {
-                    ds.Append(i, overlayTDRFile.waveformSamples[overlayFileIndex, i] - overlayTDRFile.baseLine);
+                    ds.Append(i, overlayTDRFile.waveformSamples[overlayPulseIndex, i] - overlayTDRFile.baseLine);
                 }
 
                 return ds;
@@ -324,26 +322,25 @@ namespace TrackerView
         private XyDataSeries<double, double> getMirroredDataSetFromOverlayFile(TDRFile overlayTDRFile)
         {
             int currentPulseValue = _tdrFile.pulseValues[_tdrFile.currentPulse];
-            int overlayFileIndex = -1;
+            int overlayPulseIndex = -1;
             for (int i = 0; i < overlayTDRFile.numberOfPulseWidths; i++)
             {
                 if (currentPulseValue == overlayTDRFile.pulseValues[i])
                 {
-                    overlayFileIndex = i;
+                    overlayPulseIndex = i;
                     break;
                 }
             }
 
-            if (overlayFileIndex >= 0)
+            if (overlayPulseIndex >= 0)
             {
                 // XyDataSeries requires double inputs.  Therefore, cast integers as doubles
                 XyDataSeries<double, double> ds = new XyDataSeries<double, double>();
-                int baseline = 0;
                 int sum = 0;
 
                 // Compute the average value of the last 150 samples
                 for (int i = 1500; i < 1650; i++)
-                    sum += overlayTDRFile.waveformSamples[overlayFileIndex, i];
+                    sum += overlayTDRFile.waveformSamples[overlayPulseIndex, i];
                 overlayTDRFile.baseLine = sum / 150;
 
                 // Subtract the baseline from the waveform sample values
@@ -351,7 +348,7 @@ namespace TrackerView
                 {
                     // The X value still runs upward while the samples are read from the end. With
                     // 1650 samples, point 0 takes sample 1649.
-                    ds.Append(i, overlayTDRFile.waveformSamples[overlayFileIndex, overlayTDRFile.waveformSamples.GetLength(1) - 1 - i] - overlayTDRFile.baseLine);
+                    ds.Append(i, overlayTDRFile.waveformSamples[overlayPulseIndex, overlayTDRFile.waveformSamples.GetLength(1) - 1 - i] - overlayTDRFile.baseLine);
                 }
 
                 return ds;
@@ -510,9 +507,9 @@ namespace TrackerView
         /// </summary>
         private void OnPrint(object sender, RoutedEventArgs e)
         {
-            // This value is in WPF device-independent units (1/96 inch), not in inches, so 24
-            // gives a quarter-inch margin.
-            const int marginSideInches = 24;
+            // This value is in WPF device-independent units (1/96 inch), so 24 gives a
+            // quarter-inch margin.
+            const int marginSide = 24;
 
             // Create print dialog and configure print attributes
             System.Windows.Controls.PrintDialog printDialog = new System.Windows.Controls.PrintDialog();
@@ -534,7 +531,7 @@ namespace TrackerView
                     var printSize = new System.Windows.Size(printDialog.PrintableAreaWidth,
                                                 printDialog.PrintableAreaHeight);
 
-                    printLayout.PageGrid.Margin = new Thickness(marginSideInches);
+                    printLayout.PageGrid.Margin = new Thickness(marginSide);
                     printLayout.PageGrid.Measure(printSize);
                     printLayout.PageGrid.Arrange(new Rect(printSize));
 
@@ -550,7 +547,7 @@ namespace TrackerView
                     var printSize = new System.Windows.Size(printDialog.PrintableAreaWidth,
                                                 printDialog.PrintableAreaHeight);
 
-                    printLayout.PageGrid.Margin = new Thickness(marginSideInches);
+                    printLayout.PageGrid.Margin = new Thickness(marginSide);
                     printLayout.PageGrid.Measure(printSize);
                     printLayout.PageGrid.Arrange(new Rect(printSize));
 
@@ -584,7 +581,7 @@ namespace TrackerView
             int vopFormat = TrackerView.Properties.Settings.Default.VOPFormat;
 
             // Value is 2 when V/2 is selected
-            if (  vopFormat == 2 )
+            if (  vopFormat == (int)VOPFormatType.VELFACT )
             {
                 if (CurrentUnits) this._tdrFile.vOver2 = this._tdrFile.VOP * 299.792458 * .5 / 100d; // the speed of light is 299,792,458 m/sec
                 else this._tdrFile.vOver2 = this._tdrFile.VOP * 983.57105643 * .5 / 100d; // the speed of light is 983,571,056 ft/sec
@@ -592,11 +589,11 @@ namespace TrackerView
                 // changes the stored value.
                 result.VOPLabel.Text = string.Format("V/2: {0:0}", this._tdrFile.vOver2);
             }
-            else if ( vopFormat == 0 )
+            else if ( vopFormat == (int)VOPFormatType.PERCENTINT )
             {
                 result.VOPLabel.Text = string.Format("VOP: {0:0}%", this._tdrFile.VOP);
             }
-            else if ( vopFormat == 1 )
+            else if ( vopFormat == (int)VOPFormatType.PERCENTDEC )
             {
                 result.VOPLabel.Text = string.Format("VOP: {0:0.0}%", this._tdrFile.VOP);
             }

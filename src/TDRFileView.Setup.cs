@@ -200,7 +200,7 @@ namespace TrackerView
 
             // Format 2 shows V/2 and format 0 shows a whole-number VOP percent. Format 1 shows VOP
             // to one decimal place. Any other value leaves the VOP label unset on the printout.
-            if (preferredFormat == 2)
+            if (preferredFormat == (int)VOPFormatType.VELFACT)
             {
                 // V over 2 equals 1/2ns.  Current units is in feet so
                 // the waveform is actually showing 0.6096ft or 7.315in.
@@ -214,11 +214,11 @@ namespace TrackerView
                 // let's round the vOver2 value.
                 printLayout.VOPLabel.Text = string.Format("V/2: {0:0}", _tdrFile.vOver2);
             }
-            else if (preferredFormat == 0)
+            else if (preferredFormat == (int)VOPFormatType.PERCENTINT)
             {
                 printLayout.VOPLabel.Text = string.Format("VOP: {0:0}%", _tdrFile.VOP);
             }
-            else if (preferredFormat == 1)
+            else if (preferredFormat == (int)VOPFormatType.PERCENTDEC)
             {
                 printLayout.VOPLabel.Text = string.Format("VOP: {0:0.0}%", _tdrFile.VOP);
             }
@@ -319,7 +319,7 @@ namespace TrackerView
             {
                 int preferredFormat = (int)e.NewValue;
 
-                if (preferredFormat == 2)
+                if (preferredFormat == (int)VOPFormatType.VELFACT)
                 {
                     // V over 2 equals 1/2ns.  Current units is in feet so
                     // the waveform is actually showing 0.6096ft or 7.315in.
@@ -340,7 +340,7 @@ namespace TrackerView
                     Sub2.Background = Brushes.Gray;
                     Sub3.Background = Brushes.Gray;
                 }
-                else if (preferredFormat == 0)
+                else if (preferredFormat == (int)VOPFormatType.PERCENTINT)
                 {
                     TopVOP.Content = string.Format("VOP\n{0:0}%", _tdrFile.VOP);
 
@@ -350,7 +350,7 @@ namespace TrackerView
                     Sub2.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
                     Sub3.Background = Brushes.Gray;
                 }
-                else if (preferredFormat == 1)
+                else if (preferredFormat == (int)VOPFormatType.PERCENTDEC)
                 {
                     TopVOP.Content = string.Format("VOP\n{0:0.0}%", _tdrFile.VOP);
                     VOPincrementer = .1;
@@ -395,26 +395,20 @@ namespace TrackerView
                     // search is active.
                     if (HideZoomActive)
                     {
-                        temp = FindResource("ShowZoomLabel") as string;
-
-                        TopHideZoom.Content = temp;
+                        TopHideZoom.Content = FindResource("ShowZoomLabel") as string;
                     }
                     else
                     {
-                        temp = FindResource("HideZoomLabel") as string;
-
-                        TopHideZoom.Content = temp;
+                        TopHideZoom.Content = FindResource("HideZoomLabel") as string;
                     }
 
                     if (!AutoSearchActive)
                     {
-                        temp = FindResource("AutoSearchLabel") as string;
-                        TopAutoSearch.Content = temp;
+                        TopAutoSearch.Content = FindResource("AutoSearchLabel") as string;
                     }
                     else
                     {
-                        temp = FindResource("EraseEventsLabel") as string;
-                        TopAutoSearch.Content = temp;
+                        TopAutoSearch.Content = FindResource("EraseEventsLabel") as string;
                     }
 
                     // We need to do the next part after the language content updates are done
@@ -529,15 +523,15 @@ namespace TrackerView
             int preferredFormat = Settings.Default.VOPFormat;
             dBRefLinesActive = Settings.Default.dBRLRef;
 
-            if (preferredFormat == 2)
+            if (preferredFormat == (int)VOPFormatType.VELFACT)
             {
                 VOPincrementer = 1;
             }
-            else if (preferredFormat == 0)
+            else if (preferredFormat == (int)VOPFormatType.PERCENTINT)
             {
                 VOPincrementer = 1;
             }
-            else if (preferredFormat == 1)
+            else if (preferredFormat == (int)VOPFormatType.PERCENTDEC)
             {
                 VOPincrementer = .1;
             }
@@ -641,7 +635,7 @@ namespace TrackerView
             int preferredFormat = Settings.Default.VOPFormat;
 
             // update the format based on the user settings
-            if (preferredFormat == 2)
+            if (preferredFormat == (int)VOPFormatType.VELFACT)
             {
                 // V over 2 equals 1/2ns.  Current units is in feet so
                 // the waveform is actually showing 0.6096ft or 7.315in.
@@ -654,11 +648,11 @@ namespace TrackerView
 
                 TopVOP.Content = string.Format("V/2\n{0:0}", _tdrFile.vOver2);
             }
-            else if (preferredFormat == 0)
+            else if (preferredFormat == (int)VOPFormatType.PERCENTINT)
             {
                 TopVOP.Content = string.Format("VOP\n{0:0}%", _tdrFile.VOP);
             }
-            else if (preferredFormat == 1)
+            else if (preferredFormat == (int)VOPFormatType.PERCENTDEC)
             {
                 TopVOP.Content = string.Format("VOP\n{0:0.0}%", _tdrFile.VOP);
             }
@@ -694,8 +688,7 @@ namespace TrackerView
                 }
 
                 EventsActive = false;
-                string temp = FindResource("AutoSearchLabel") as string;
-                TopAutoSearch.Content = temp;
+                TopAutoSearch.Content = FindResource("AutoSearchLabel") as string;
             }
 
             // Set the modifier to false, because otherwise it will result in a save option when closing

@@ -141,7 +141,7 @@ namespace TrackerView
 
             // Zoom labels are refreshed here, then again at the end once the axis ranges are set.
             updateZoomLabels(true);
-            if (Settings.Default.VOPFormat == 2)
+            if (Settings.Default.VOPFormat == (int)VOPFormatType.VELFACT)
             {
                 // Velocity over two in metres or feet per microsecond. Example: VOP 66 in metres
                 // gives 66 × 299.792458 / 2 / 100 ≈ 98.9.
@@ -152,11 +152,11 @@ namespace TrackerView
 
                 TopVOP.Content = String.Format("V/2\n{0:0}", _tdrFile.vOver2);
             }
-            else if (Settings.Default.VOPFormat == 0)
+            else if (Settings.Default.VOPFormat == (int)VOPFormatType.PERCENTINT)
             {
                 TopVOP.Content = String.Format("VOP\n{0:0}%", _tdrFile.VOP);
             }
-            else if (Settings.Default.VOPFormat == 1)
+            else if (Settings.Default.VOPFormat == (int)VOPFormatType.PERCENTDEC)
             {
                 TopVOP.Content = String.Format("VOP\n{0:0.0}%", _tdrFile.VOP);
             }
@@ -338,14 +338,11 @@ namespace TrackerView
 
         private void SetModified()
         {
-            TDRFileViewModel TDRView_ViewModel;
-
             // Ignores changes made while the view is being set up from the file, so opening a file
             // does not flag it as modified.
             if (LoadingDone)
             {
-                TDRView_ViewModel = (TDRFileViewModel)DataContext;
-            TDRView_ViewModel.IsModified = true;
+                ((TDRFileViewModel)DataContext).IsModified = true;
             }
         }
 
@@ -435,13 +432,6 @@ namespace TrackerView
             if (newMaxX > maxX)
                 newMaxX = maxX;
 
-            // Adjust the distance
-            double distanceRange = newMaxX - newMinX;
-            if (distanceRange > (maxX - minX))
-            {
-                distanceRange = (maxX - minX);
-            }
-
             _tdrFile.xMin = (int)newMinX;
             _tdrFile.xMax = (int)newMaxX;
 
@@ -474,9 +464,9 @@ namespace TrackerView
 
             // If the window would pass sample 65536, it is pinned to the right end of the data.
             // Otherwise it grows rightward from the current xMin.
-            if ((_tdrFile.xMin + visibleArea) > 65536)
+            if ((_tdrFile.xMin + visibleArea) > maxX)
             {
-                newMinX = (int)(maxX - visibleArea);
+                newMinX = maxX - visibleArea;
                 newMaxX = maxX;
             }
             else
@@ -485,10 +475,9 @@ namespace TrackerView
                 newMaxX = _tdrFile.xMin + visibleArea;
             }
 
-            _tdrFile.xMin = (int)newMinX;
-            _tdrFile.xMax = (int)newMaxX;
+            _tdrFile.xMin = newMinX;
+            _tdrFile.xMax = newMaxX;
 
-            int arg = _tdrFile.xMax - _tdrFile.xMin;
             SampleAxis.AnimatedVisibleRange = new DoubleRange(_tdrFile.xMin, _tdrFile.xMax);
             foreach (OverlayListItem overlayFile in OverlayFiles)
             {
@@ -499,7 +488,7 @@ namespace TrackerView
         }
 
 
-		public void IncrementHorizontalPosition(bool leftRight)
+		public void IncrementHorizontalPosition(bool moveRight)
 		{
             SetModified();
 
@@ -508,14 +497,14 @@ namespace TrackerView
 
             DoubleRange VisibleArea = (DoubleRange) SampleAxis.VisibleRange;
                     
-            if (leftRight == true)
+            if (moveRight == true)
             {
                 // Steps move one fifth of the visible width. At either end the window is pinned to
                 // the data limit and keeps its width.
                 if ((VisibleArea.Max + (VisibleArea.Diff/5)) > maxX)
                 {
                     newMinX = (int)(maxX - VisibleArea.Diff);
-                    newMaxX = (int)maxX;
+                    newMaxX = maxX;
                 }
                 else
                 {
@@ -527,7 +516,7 @@ namespace TrackerView
             {
                 if (VisibleArea.Min - (int)(VisibleArea.Diff / 5) < minX)
                 {
-                    newMinX = (int)minX;
+                    newMinX = minX;
                     newMaxX = (int)(minX + VisibleArea.Diff);
                 }
                 else

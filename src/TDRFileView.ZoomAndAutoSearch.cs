@@ -219,8 +219,7 @@ namespace TrackerView
 
             if (HideZoomActive == false)
             {
-                string value = FindResource("ShowZoomLabel") as string;
-                TopHideZoom.Content = value;
+                TopHideZoom.Content = FindResource("ShowZoomLabel") as string;
                 Zoom1MinimizedView.Visibility = Visibility.Visible;
                 Zoom2MinimizedView.Visibility = Visibility.Visible;
                 Zoom3MinimizedView.Visibility = Visibility.Visible;
@@ -248,8 +247,7 @@ namespace TrackerView
             }
             else
             {
-                string value = FindResource("HideZoomLabel") as string;
-                TopHideZoom.Content = value;
+                TopHideZoom.Content = FindResource("HideZoomLabel") as string;
                 Zoom1MinimizedView.Visibility = Visibility.Hidden;
                 Zoom2MinimizedView.Visibility = Visibility.Hidden;
                 Zoom3MinimizedView.Visibility = Visibility.Hidden;
@@ -314,8 +312,7 @@ namespace TrackerView
             {
                 autoSearchendofCable();
                 EventsActive = false;
-                string value = FindResource("AutoSearchLabel") as string;
-                TopAutoSearch.Content = value;
+                TopAutoSearch.Content = FindResource("AutoSearchLabel") as string;
                 for (int i = 0; i < EventCount; i++)
                 {
                     // Event annotations sit after the fixed non-event annotations in each chart.
@@ -345,8 +342,7 @@ namespace TrackerView
                     }
                     EventsActive = true;
                     AutoSearchActive = true;
-                    string value = FindResource("EraseEventsLabel") as string;
-                    TopAutoSearch.Content = value;
+                    TopAutoSearch.Content = FindResource("EraseEventsLabel") as string;
                 }
                 else
                 {
@@ -359,8 +355,7 @@ namespace TrackerView
                     }
                     EventsActive = false;
                     AutoSearchActive = false;
-                    string value = FindResource("AutoSearchLabel") as string;
-                    TopAutoSearch.Content = value;
+                    TopAutoSearch.Content = FindResource("AutoSearchLabel") as string;
                 }
             }
 
@@ -381,8 +376,8 @@ namespace TrackerView
             Cursor3.X1 = largestReflect;
 
             // The window always starts at 1500, and the gain search below depends on it.
-            _tdrFile.xMin = 1500;
-            int tempMax;
+            _tdrFile.xMin = minX;
+            int windowWidth;
             int j = 1;
             // start for hGain
             for (; j < 7; j++)
@@ -390,8 +385,8 @@ namespace TrackerView
                 // The window widths are 2048 to 65536 samples for j = 1 to 6. Example: cursor 3 at
                 // 5000 fails j = 1 (1500 + 2048) but passes j = 2 (1500 + 4096), so hGain = 4. If
                 // the end lies at or beyond 1500 + 65536, no gain is set.
-                tempMax = (int)(1024 * Math.Pow(2, j));
-                if (_tdrFile.Cursor3x < _tdrFile.xMin + tempMax)
+                windowWidth = (int)(1024 * Math.Pow(2, j));
+                if (_tdrFile.Cursor3x < _tdrFile.xMin + windowWidth)
                 {
                     _tdrFile.hGain = (int)Math.Pow(2, j);
                     setHorzGain(j);
@@ -413,8 +408,7 @@ namespace TrackerView
                 // Maps the span logarithmically onto the slider. The span less 100, divided by
                 // 175, is taken as a log base 131072 and scaled by 131072. Example: xMax - xMin =
                 // 17600 gives 100, log base 131072 of 100 ≈ 0.391, so the slider value is ≈ 51300.
-                double newValue = (Math.Log(Convert.ToDouble(_tdrFile.xMax - _tdrFile.xMin - 100) / 175) / Math.Log(131072)) * 65536 * 2;
-                RangeSlider.Value = newValue;
+                RangeSlider.Value = (Math.Log(Convert.ToDouble(_tdrFile.xMax - _tdrFile.xMin - 100) / 175) / Math.Log(131072)) * 65536 * 2;
             }
 
             return largestReflect;
@@ -445,15 +439,15 @@ namespace TrackerView
             int endOfCable = startOfCable;
 
             int biggestReflection, LocalBaseLineAverage, endOfCableBaseLineAverage;
-            int xMax = 60000;
+            int scanEnd = 60000;
             biggestReflection = _tdrFile.waveformSamples[_tdrFile.currentPulse, startOfCable];
-            int lowestSampleAmountInterval = _tdrFile.waveformSamples[_tdrFile.currentPulse, startOfCable];
+            int lowestSample = _tdrFile.waveformSamples[_tdrFile.currentPulse, startOfCable];
             int biggestReflectionPosision = startOfCable;
-            int lowestSampleIntervalPosition = startOfCable;
+            int lowestSamplePosition = startOfCable;
 
             // Scans every sample after the start up to 59999. Because of the else-if, a sample
             // that sets a new maximum is not also tested as a minimum.
-            for (endOfCable++; endOfCable < xMax; endOfCable++)
+            for (endOfCable++; endOfCable < scanEnd; endOfCable++)
             {
 
                 if (_tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable] > biggestReflection)
@@ -461,23 +455,23 @@ namespace TrackerView
                     biggestReflection = _tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable];
                     biggestReflectionPosision = endOfCable;
                 }
-                else if (_tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable] < lowestSampleAmountInterval)
+                else if (_tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable] < lowestSample)
                 {
-                    lowestSampleAmountInterval = _tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable];
-                    lowestSampleIntervalPosition = endOfCable;
+                    lowestSample = _tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable];
+                    lowestSamplePosition = endOfCable;
                 }
                 
             }
 
             LocalBaseLineAverage = findLocalBaseLineAverage(RangesStart[_tdrFile.currentPulse], biggestReflectionPosision);
-            endOfCableBaseLineAverage = findLocalBaseLineAverage(RangesStart[_tdrFile.currentPulse], lowestSampleIntervalPosition);
+            endOfCableBaseLineAverage = findLocalBaseLineAverage(RangesStart[_tdrFile.currentPulse], lowestSamplePosition);
             // If neither the peak nor the dip is 15 or more away from its baseline, there is no
             // clear reflection, and the start sample is returned.
-            if ((biggestReflection - LocalBaseLineAverage) < 15 && (endOfCableBaseLineAverage - lowestSampleAmountInterval) < 15) return RangesStart[_tdrFile.currentPulse];
+            if ((biggestReflection - LocalBaseLineAverage) < 15 && (endOfCableBaseLineAverage - lowestSample) < 15) return RangesStart[_tdrFile.currentPulse];
 
             // The peak and the dip are each measured against the average from the start up to
             // their own position, and the larger departure wins.
-            if ((biggestReflection - LocalBaseLineAverage) > (endOfCableBaseLineAverage - lowestSampleAmountInterval)) // bigger Reflections is above the line
+            if ((biggestReflection - LocalBaseLineAverage) > (endOfCableBaseLineAverage - lowestSample)) // bigger Reflections is above the line
             {
                 // Walks back from the peak until the trace is within 25 of the baseline, so the
                 // result is the leading edge of the reflection rather than its top. It never goes
@@ -489,7 +483,7 @@ namespace TrackerView
             {
                 // Same back-walk for a downward reflection, stopping once the trace is within 25
                 // below its baseline.
-                endOfCable = lowestSampleIntervalPosition;
+                endOfCable = lowestSamplePosition;
                 while (_tdrFile.waveformSamples[_tdrFile.currentPulse, endOfCable] < endOfCableBaseLineAverage - 25 && endOfCable > RangesStart[_tdrFile.currentPulse]) endOfCable--;
             }
 
@@ -510,7 +504,7 @@ namespace TrackerView
             int[] SampleSpace = new int[4];
             int arraySize = 20;
             int thresholdLineY;
-            int lineOffsetZero, sampleInterval, TestStop;
+            int slopeThreshold, sampleInterval, skipAfterEvent;
 
             // All 20 marker slots are cleared first, so stale positions never survive a shorter
             // search.
@@ -527,13 +521,13 @@ namespace TrackerView
             // threshold decay than all wider pulses.
             if (_tdrFile.currentPulse == 0)
             {
-                TestStop = 15;
+                skipAfterEvent = 15;
                 thresholdLineY = 10;
                 sampleInterval = 500;
             }
             else
             {
-                TestStop = 60;
+                skipAfterEvent = 60;
                 thresholdLineY = 15;
                 sampleInterval = 300;
             }
@@ -574,23 +568,23 @@ namespace TrackerView
                 // The threshold falls by one for every sampleInterval samples past the start, so
                 // far events need less slope. The sensitivity level adds two per step. Example:
                 // pulse 0, i = 3350, sensitivity 0 gives 10 - 1500/500 = 7.
-                lineOffsetZero = thresholdLineY - (i - startOfCable) / sampleInterval + AutoSearchSensitivitylevel * 2;
+                slopeThreshold = thresholdLineY - (i - startOfCable) / sampleInterval + AutoSearchSensitivitylevel * 2;
                 // The floor of 3 keeps the threshold from reaching zero or going negative on long
                 // cables.
-                if (lineOffsetZero < 3) lineOffsetZero = 3;
+                if (slopeThreshold < 3) slopeThreshold = 3;
 
                 // The four differences telescope, so this sum equals Sample[0] - Sample[4]: the
                 // change across the five overlapping three-sample averages, tested against the
                 // threshold in either direction.
-                if (SampleSpace[0] + SampleSpace[1] + SampleSpace[2] + SampleSpace[3] > lineOffsetZero ||
-                    SampleSpace[0] + SampleSpace[1] + SampleSpace[2] + SampleSpace[3] < lineOffsetZero * -1)
+                if (SampleSpace[0] + SampleSpace[1] + SampleSpace[2] + SampleSpace[3] > slopeThreshold ||
+                    SampleSpace[0] + SampleSpace[1] + SampleSpace[2] + SampleSpace[3] < slopeThreshold * -1)
                 {
                     // The marker goes on i + 2, the middle of the six samples tested.
                     EventMarker[eventPosition] = i + 2;
                     eventPosition++;
-                    // Together with the i++ below, this skips TestStop + 1 samples, so one edge is
-                    // not marked many times.
-                    i += TestStop;
+                    // Together with the i++ below, this skips skipAfterEvent + 1 samples, so one
+                    // edge is not marked many times.
+                    i += skipAfterEvent;
                 }
 
 
@@ -609,7 +603,7 @@ namespace TrackerView
         /// </summary>
         private int findLocalBaseLineAverage(int startOfCable, int endOfCable)
         {
-            int sampleAverage, i = 0;
+            int sampleSum = 0;
 
             int sampleVolume, sampleStep = startOfCable;
 
@@ -618,12 +612,10 @@ namespace TrackerView
             // just the start sample.
             if (sampleVolume == 0) sampleVolume = 1;
 
-            for (i += _tdrFile.waveformSamples[_tdrFile.currentPulse, sampleStep], sampleStep++; sampleStep < endOfCable; sampleStep++)
-                i = i + _tdrFile.waveformSamples[_tdrFile.currentPulse, sampleStep];
+            for (sampleSum += _tdrFile.waveformSamples[_tdrFile.currentPulse, sampleStep], sampleStep++; sampleStep < endOfCable; sampleStep++)
+                sampleSum = sampleSum + _tdrFile.waveformSamples[_tdrFile.currentPulse, sampleStep];
 
-            sampleAverage = i / sampleVolume;
-
-            return sampleAverage;
+            return sampleSum / sampleVolume;
         }
 
 
@@ -698,9 +690,9 @@ namespace TrackerView
                 int currentVOPFormat = Properties.Settings.Default.VOPFormat;
 
                 // VOPFormat 2 highlights Sub1, 0 highlights Sub2, and 1 highlights Sub3.
-                if (currentVOPFormat == 2) Sub1.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
-                else if (currentVOPFormat == 0) Sub2.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
-                else if (currentVOPFormat == 1) Sub3.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
+                if (currentVOPFormat == (int)VOPFormatType.VELFACT) Sub1.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
+                else if (currentVOPFormat == (int)VOPFormatType.PERCENTINT) Sub2.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
+                else if (currentVOPFormat == (int)VOPFormatType.PERCENTDEC) Sub3.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
             }
         }
     }

@@ -207,7 +207,7 @@ namespace TrackerView
                 var SampleDataSeries = getDataSetFromOverlayFile(item.tdrFile);
                 item.renderSeriesTop = new FastLineRenderableSeries
                 {
-                    Stroke = System.Windows.Media.Color.FromRgb((byte)80, (byte)80, (byte)80),
+                    Stroke = System.Windows.Media.Color.FromRgb(80, 80, 80),
                     DataSeries = SampleDataSeries,
                     StrokeThickness = 1,
                     XAxisId = TopXAxis.Id,
@@ -216,7 +216,7 @@ namespace TrackerView
                 };
                 item.renderSeriesZ1 = new FastLineRenderableSeries
                 {
-                    Stroke = System.Windows.Media.Color.FromRgb((byte)80, (byte)80, (byte)80),
+                    Stroke = System.Windows.Media.Color.FromRgb(80, 80, 80),
                     DataSeries = SampleDataSeries,
                     StrokeThickness = 1,
                     XAxisId = Z1XAxis.Id,
@@ -225,7 +225,7 @@ namespace TrackerView
                 };
                 item.renderSeriesZ2 = new FastLineRenderableSeries
                 {
-                    Stroke = System.Windows.Media.Color.FromRgb((byte)80, (byte)80, (byte)80),
+                    Stroke = System.Windows.Media.Color.FromRgb(80, 80, 80),
                     DataSeries = SampleDataSeries,
                     StrokeThickness = 1,
                     XAxisId = Z2XAxis.Id,
@@ -234,7 +234,7 @@ namespace TrackerView
                 };
                 item.renderSeriesZ3 = new FastLineRenderableSeries
                 {
-                    Stroke = System.Windows.Media.Color.FromRgb((byte)80, (byte)80, (byte)80),
+                    Stroke = System.Windows.Media.Color.FromRgb(80, 80, 80),
                     DataSeries = SampleDataSeries,
                     StrokeThickness = 1,
                     XAxisId = Z3XAxis.Id,
@@ -265,7 +265,7 @@ namespace TrackerView
                 UpdateOverlayPosition_Y(item, 0);
                 item.isMirrored = false;
                 item.isVisible = true;
-                item.color = System.Windows.Media.Color.FromRgb((byte)80, (byte)80, (byte)80);
+                item.color = System.Windows.Media.Color.FromRgb(80, 80, 80);
 
                 // The axes are added before the series that reference them by id.
                 TopWaveform.XAxes.Add(item.TopXAsix);
@@ -301,9 +301,9 @@ namespace TrackerView
                 // Adding an overlay leaves pan mode and restores the move button's normal image.
                 if (PanActive)
                 {
-                    var b = new Image();
-                    b.Source = (ImageSource)FindResource("move-horiztontal-28x28_Source");
-                    Overlay_MoveX_Button.Content = b;
+                    var image = new Image();
+                    image.Source = (ImageSource)FindResource("move-horiztontal-28x28_Source");
+                    Overlay_MoveX_Button.Content = image;
                     PanActive = false;
                 }
             }

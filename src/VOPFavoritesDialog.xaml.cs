@@ -56,7 +56,7 @@ namespace TrackerView
 
 			VOPFormat = TrackerView.Properties.Settings.Default.VOPFormat;
 			// Format 2 means values are entered and shown in the derived unit, not in percent.
-			if (VOPFormat == 2)
+			if (VOPFormat == (int)VOPFormatType.VELFACT)
 				VOPFormatText.Text = (this.FindResource("V2ValueText")) as string;
 			else
 				VOPFormatText.Text = (this.FindResource("VOPValueText")) as string;
@@ -65,16 +65,16 @@ namespace TrackerView
 			{
 				foreach(VOPSlotItem x in VOPSlotItems)
 				{
-					if (VOPFormat == 2)
+					if (VOPFormat == (int)VOPFormatType.VELFACT)
 					{
-						double lambda = 0;
+						double vOver2 = 0;
 						if (CurrentUnits)
-							lambda = x.VOPValue * 299.792458 * 0.5/100;
+							vOver2 = x.VOPValue * 299.792458 * 0.5/100;
 						else
-							lambda = x.VOPValue * 983.57105643 * 0.5/100;
+							vOver2 = x.VOPValue * 983.57105643 * 0.5/100;
 						// Derived-unit values are shown with no decimals, and percent values with
 						// one decimal.
-						FavoritesListBox.Items.Add(string.Format("{0:0} - {1}", lambda, x.SlotName));
+						FavoritesListBox.Items.Add(string.Format("{0:0} - {1}", vOver2, x.SlotName));
 
 					}
 					else
@@ -97,7 +97,7 @@ namespace TrackerView
         {
 			if (ValueBox.Text.Length == 0)
 			{
-				if (VOPFormat == 2)
+				if (VOPFormat == (int)VOPFormatType.VELFACT)
 					MessageBox.Show((this.FindResource("VOPFavoritesFormatError2")) as string, (this.FindResource("ErrorText")) as string, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				else
 					MessageBox.Show((this.FindResource("VOPFavoritesFormatError1")) as string, (this.FindResource("ErrorText")) as string, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -113,7 +113,7 @@ namespace TrackerView
 			{
 				double VOPMax = 100.0;
 				double VOPMin = 0.0;
-				if (VOPFormat == 2)
+				if (VOPFormat == (int)VOPFormatType.VELFACT)
 				{
 					VOPMax = CurrentUnits ? 149.896229 : 486.0;
 				}
@@ -124,7 +124,7 @@ namespace TrackerView
 				if ((value > VOPMin) && (value < VOPMax))
 				{
 					VOPSlotItem newItem = new VOPSlotItem();
-					if (VOPFormat == 2)
+					if (VOPFormat == (int)VOPFormatType.VELFACT)
 					{
 						// Converts the entered derived value back to percent. For example, 100
 						// with CurrentUnits set gives 100 * 100 / 149.896229, about 66.71.
@@ -149,21 +149,21 @@ namespace TrackerView
 					ValueBox.Text = "";
 					DescriptionBox.Text = "";
 
-					if (VOPFormat == 2)
+					if (VOPFormat == (int)VOPFormatType.VELFACT)
 					{
-						double lambda = 0;
+						double vOver2 = 0;
 						if (CurrentUnits)
-							lambda = newItem.VOPValue * 299.792458 * 0.5/100;
+							vOver2 = newItem.VOPValue * 299.792458 * 0.5/100;
 						else
-							lambda = newItem.VOPValue * 983.57105643 * 0.5/100;
-						FavoritesListBox.Items.Add(string.Format("{0:0} - {1}", lambda, newItem.SlotName));
+							vOver2 = newItem.VOPValue * 983.57105643 * 0.5/100;
+						FavoritesListBox.Items.Add(string.Format("{0:0} - {1}", vOver2, newItem.SlotName));
 					}
 					else
 						FavoritesListBox.Items.Add(string.Format("{0:0.0} - {1}", newItem.VOPValue, newItem.SlotName));
 				}
 				else
 				{
-					if (VOPFormat == 2)
+					if (VOPFormat == (int)VOPFormatType.VELFACT)
 						MessageBox.Show((this.FindResource("VOPFavoritesFormatError2")) as string, (this.FindResource("ErrorText")) as string, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 					else
 						MessageBox.Show((this.FindResource("VOPFavoritesFormatError1")) as string, (this.FindResource("ErrorText")) as string, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -172,7 +172,7 @@ namespace TrackerView
 			}
 			else
 			{
-				if (VOPFormat == 2)
+				if (VOPFormat == (int)VOPFormatType.VELFACT)
 					MessageBox.Show((this.FindResource("VOPFavoritesFormatError2")) as string, (this.FindResource("ErrorText")) as string, MessageBoxButton.OK, MessageBoxImage.Exclamation);
 				else
 					MessageBox.Show((this.FindResource("VOPFavoritesFormatError1")) as string, (this.FindResource("ErrorText")) as string, MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -247,7 +247,7 @@ namespace TrackerView
 				{
 					if (reader.IsStartElement())
 					{
-						switch (reader.Name.ToString())
+						switch (reader.Name)
 						{
 							case xml_VOPSlotItem:
 								item = new VOPSlotItem();
@@ -255,7 +255,7 @@ namespace TrackerView
 							case xml_Value:
 								// Values are stored with the invariant culture, so the file reads
 								// back the same whatever the user's locale is.
-								item.VOPValue = (double)Convert.ToDouble(reader.ReadString(), CultureInfo.InvariantCulture);
+								item.VOPValue = Convert.ToDouble(reader.ReadString(), CultureInfo.InvariantCulture);
 								break;
 							// An item is added to the list only when its description element is
 							// read. A slot item with no description element is never loaded.
