@@ -359,12 +359,12 @@ namespace TrackerView
                                 FileSettings.filterLevel = UInt32.Parse(r.ReadString());
                                 break;
                             case XML_IOR:
-                                string tempstr = r.ReadString();
+                                string iorText = r.ReadString();
                                 // A decimal comma, as written under some locales, is turned into a
                                 // point so that "1,468" and "1.468" both parse as 1.468.
-                                if (tempstr.Contains(","))
-                                    tempstr = tempstr.Replace(",", ".");                                
-                                FileSettings.IOR = Convert.ToDouble(tempstr,
+                                if (iorText.Contains(","))
+                                    iorText = iorText.Replace(",", ".");                                
+                                FileSettings.IOR = Convert.ToDouble(iorText,
                                                                     new System.Globalization.CultureInfo("en-US"));
                                 break;
                             case XML_PulseWidth:
@@ -626,7 +626,7 @@ namespace TrackerView
         {
             uint index;
             uint index_length;
-            double peak, base_line, dTemp;
+            double peak, base_line, peakAboveBaseline;
 
             index_length = FileSettings.FileSize_Samples;
 
@@ -637,8 +637,8 @@ namespace TrackerView
             base_line = WaveformUtils_Raw_BaseLine();
 
             //Subtract the base_line from the Amplitude + peak
-            dTemp = peak - base_line;
-            double logdTemp = Math.Log10(dTemp);
+            peakAboveBaseline = peak - base_line;
+            double logPeakAboveBaseline = Math.Log10(peakAboveBaseline);
 
             // The floor is the value of a sample 0.00001 above the baseline, below that of any
             // sample above it: the baseline averages 128 samples, so those lie 1/128 or more above.
@@ -648,12 +648,12 @@ namespace TrackerView
 
                 // Samples at or below the baseline all get the floor instead of the log of a number
                 // that is not positive.
-                if( RawWaveform[index] <= base_line) { LogWaveform[index] = gain * (logBaseline - logdTemp) ; }
+                if( RawWaveform[index] <= base_line) { LogWaveform[index] = gain * (logBaseline - logPeakAboveBaseline) ; }
                 else
                 {
                     double y = RawWaveform[index];
                     double logy = Math.Log10(y - base_line);
-                    LogWaveform[index] = gain * (logy - logdTemp);
+                    LogWaveform[index] = gain * (logy - logPeakAboveBaseline);
                 }
             }
         }
@@ -691,7 +691,7 @@ namespace TrackerView
             // 129..256 are used.
             UInt32 start_sample = 1;
             UInt32 stop_sample = start_sample + 128;
-            double dtemp;
+            double average;
             // When the trace has fewer than 130 samples no window fits, and this starting value is
             // returned unchanged.
             double returnvalue = 4294967295.0;
@@ -708,8 +708,8 @@ namespace TrackerView
                 }
 
                 // Dividing by 128.0 rather than 128 keeps the fractional part of the average.
-                dtemp = sum / 128.0;
-                if (dtemp < returnvalue) returnvalue = dtemp;
+                average = sum / 128.0;
+                if (average < returnvalue) returnvalue = average;
 
                 start_sample += 128;
                 stop_sample += 128;

@@ -138,36 +138,31 @@ namespace TrackerView
             else if (e.SettingName == "Language")   // Handle a language change.
             {
                 // Update labels.
-                string serialNumberLabelContent = this.FindResource("SerialNumberLabel") as string;
+                string labelText = this.FindResource("SerialNumberLabel") as string;
                 // Rebuilt from the resource, not appended, because loading appended values to the
                 // original text.
-                SerialNumberLabel.Text = serialNumberLabelContent + " " + _otdrFile.SerialNumber;
-                serialNumberLabelContent = this.FindResource("FilterLabel") as string;
-                FilterLabel.Text = serialNumberLabelContent + " " + getFilterText();
-                serialNumberLabelContent = this.FindResource("TimeDateStampLabel") as string;
-                StoreDateLabel.Text = serialNumberLabelContent + " " + _otdrFile.TimeDateStamp;
+                SerialNumberLabel.Text = labelText + " " + _otdrFile.SerialNumber;
+                labelText = this.FindResource("FilterLabel") as string;
+                FilterLabel.Text = labelText + " " + getFilterText();
+                labelText = this.FindResource("TimeDateStampLabel") as string;
+                StoreDateLabel.Text = labelText + " " + _otdrFile.TimeDateStamp;
 
-                string temp;
                 if (HideZoomActive)
                 {
-                    temp = this.FindResource("ShowZoomLabel") as string;
-                    TopHideZoom.Content = temp;
+                    TopHideZoom.Content = this.FindResource("ShowZoomLabel") as string;
                 }
                 else
                 {
-                    temp = this.FindResource("HideZoomLabel") as string;
-                    TopHideZoom.Content = temp;
+                    TopHideZoom.Content = this.FindResource("HideZoomLabel") as string;
                 }
 
                 if (!AutoSearchActive)
                 {
-                    temp = this.FindResource("AutoSearchLabel") as string;
-                    TopAutoSearch.Content = temp;
+                    TopAutoSearch.Content = this.FindResource("AutoSearchLabel") as string;
                 }
                 else
                 {
-                    temp = this.FindResource("EraseEventsLabel") as string;
-                    TopAutoSearch.Content = temp;
+                    TopAutoSearch.Content = this.FindResource("EraseEventsLabel") as string;
                 }
 
                 // The IoR sub-menu reads a format resource, so it is rebuilt after a language
@@ -190,7 +185,7 @@ namespace TrackerView
             // control is re-attached.
             if (!LoadingDone)
             {
-                loadFromTDRFile();          // Only happens the first time the view is shown.
+                loadFromOTDRFile();          // Only happens the first time the view is shown.
                 // With no file and no path yet, loading stays pending for a later Loaded event.
                 OTDRFileViewModel myvm = (OTDRFileViewModel)this.DataContext;
                 if (myvm.vm_OTDRFile == null && myvm.FilePath == null) return;
@@ -206,7 +201,7 @@ namespace TrackerView
             }
         }
 
-        public void loadFromTDRFile()
+        public void loadFromOTDRFile()
         {
             OTDRFileViewModel myvm = (OTDRFileViewModel)this.DataContext;
 
@@ -353,7 +348,7 @@ namespace TrackerView
             // Fill the waveform series with the filtered waveform
             for (uint iSample = _otdrFile.MovingAverageFilterSize / 2; iSample < _otdrFile.FileSettings.FileSize_Samples - _otdrFile.MovingAverageFilterSize / 2; iSample++)
             {
-                Wave0.Append(iSample, _otdrFile.MovingAverageWaveform[(int)iSample]);
+                Wave0.Append(iSample, _otdrFile.MovingAverageWaveform[iSample]);
             }
 
             // Update Zoom Labels
@@ -595,7 +590,7 @@ namespace TrackerView
             int count_loss_increasing = 0;
             uint x_index = 0;
 
-            uint apply_filter_at = 100;
+            uint slope_lookahead = 100;
 
             double m_threshold = 0.005f;
             double m_threshold_end = -0.005f;
@@ -635,12 +630,12 @@ namespace TrackerView
                 // Slope is taken over a 100-sample lookahead on the filtered trace, in dB per
                 // sample. The read at x_index+100 needs the trace to extend that far past every
                 // index examined.
-                slope = (_otdrFile.MovingAverageWaveform[x_index + apply_filter_at] - _otdrFile.MovingAverageWaveform[x_index]) / apply_filter_at;
+                slope = (_otdrFile.MovingAverageWaveform[x_index + slope_lookahead] - _otdrFile.MovingAverageWaveform[x_index]) / slope_lookahead;
 
                 if (slope > m_threshold + noise_threshold)
                 {
                     // Reflective event: find the start of the rising edge.
-                    x_start = x_index + apply_filter_at;
+                    x_start = x_index + slope_lookahead;
                     // Walks forward while the next sample, or the one 5 ahead, is no more than
                     // 0.1% above the current one. This stops at the foot of the rising edge, but
                     // never later than the original slope end.
@@ -656,16 +651,16 @@ namespace TrackerView
                     // Climbs to the peak, then through the falling side while the slope stays
                     // above the negative end threshold, then through the steep drop. x_index ends
                     // where the trace has settled.
-                    while ((_otdrFile.MovingAverageWaveform[x_index + apply_filter_at] - _otdrFile.MovingAverageWaveform[x_index]) / apply_filter_at > 0)
+                    while ((_otdrFile.MovingAverageWaveform[x_index + slope_lookahead] - _otdrFile.MovingAverageWaveform[x_index]) / slope_lookahead > 0)
                     {
                         x_index++;
                     }
                     neg_refle = _otdrFile.LogWaveform[x_index];
-                    while ((_otdrFile.MovingAverageWaveform[x_index + apply_filter_at] - _otdrFile.MovingAverageWaveform[x_index]) / apply_filter_at >= m_threshold_end)
+                    while ((_otdrFile.MovingAverageWaveform[x_index + slope_lookahead] - _otdrFile.MovingAverageWaveform[x_index]) / slope_lookahead >= m_threshold_end)
                     {
                         x_index++;
                     }
-                    while ((_otdrFile.MovingAverageWaveform[x_index + apply_filter_at] - _otdrFile.MovingAverageWaveform[x_index]) / apply_filter_at < m_threshold_end)
+                    while ((_otdrFile.MovingAverageWaveform[x_index + slope_lookahead] - _otdrFile.MovingAverageWaveform[x_index]) / slope_lookahead < m_threshold_end)
                     {
                         x_index++;
                     }
@@ -709,7 +704,7 @@ namespace TrackerView
                 {
                     // Non-reflective event: follow the falling edge.
                     x_start = x_index;
-                    while ((_otdrFile.MovingAverageWaveform[x_index + apply_filter_at] - _otdrFile.MovingAverageWaveform[x_index]) / apply_filter_at < m_threshold_end - noise_threshold)
+                    while ((_otdrFile.MovingAverageWaveform[x_index + slope_lookahead] - _otdrFile.MovingAverageWaveform[x_index]) / slope_lookahead < m_threshold_end - noise_threshold)
                     {
                         x_index++;
                     }
@@ -776,7 +771,7 @@ namespace TrackerView
         {
             // Fallback start position if no sample in the search range rises clear of the
             // pre-pulse floor.
-            uint i = 100;
+            uint startPosition = 100;
             // Searches from half the filter width up to sample 2000. The first sample more than 5
             // dB above the pre-pulse floor becomes the launch position, which also becomes minX
             // for panning and zoom.
@@ -784,12 +779,12 @@ namespace TrackerView
             {
                 if (_otdrFile.MovingAverageWaveform[sample] > _otdrFile.prePulseNoiseFloor + 5)
                 {
-                    i = sample;
+                    startPosition = sample;
                     break;
                 }
             }
 
-            return i;
+            return startPosition;
         }
         private void CommentsBoxTextChanged(object sender, TextChangedEventArgs args)
         {
@@ -877,14 +872,14 @@ namespace TrackerView
                 // Maps the slider exponentially onto a span in samples. Value 0 gives 1*175+100 =
                 // 275 samples. Value 65536 gives sqrt(131072)*175+100 ≈ 63457. Value 131072 gives
                 // about 22.9 million before the clamp to maxX below.
-                double dart = Math.Pow(131072, (sliderValue / (131072))) * 175 + 100;
+                double span = Math.Pow(131072, (sliderValue / (131072))) * 175 + 100;
 
                 // The view keeps 5% of the span to the left of Cursor1 and the full span to its
                 // right. With a span of 2000 and Cursor1 at 3000, that is 2900..5000 before
                 // clamping to minX/maxX.
-                double zmin = _otdrFile.FileSettings.Cursor1 - dart * (0.05);
+                double zmin = _otdrFile.FileSettings.Cursor1 - span * (0.05);
                 if (zmin < minX) zmin = minX;
-                double zmax = _otdrFile.FileSettings.Cursor1 + dart;
+                double zmax = _otdrFile.FileSettings.Cursor1 + span;
                 if (zmax > maxX) zmax = maxX;
                 double diff = zmax - zmin;
                 if (diff > maxX - minX)
@@ -945,8 +940,6 @@ namespace TrackerView
         {
             bool doResetColor = true;
             int selection = 0;
-            int preSelection = 0;
-            int floatpart = 0;
 
             RepeatButton preSub = SubMenuSelection;
             // For gain and range, pressing the already selected button does nothing. HPos and IoR
@@ -957,9 +950,6 @@ namespace TrackerView
             }
 
             SubMenuSelection = (RepeatButton)sender;
-
-            // All use this pulse width for gain calculations
-            uint pulsewidth = _otdrFile.FileSettings.PulseWidth;
 
             ////////////////////////////////
             // Action for the VGAIN Menu //
@@ -1119,9 +1109,9 @@ namespace TrackerView
 
             // One cable length per range step, indexed by newRange-1. newRange must be 1..6 or the
             // lookup throws IndexOutOfRangeException.
-            int[] arr = new int[6] { 100, 250, 500, 2000, 5000, 12000 };
+            int[] rangeDistances = new int[6] { 100, 250, 500, 2000, 5000, 12000 };
             // 100 becomes 100 / 0.2088875 ≈ 478.7 samples. 12000 becomes about 57447 samples.
-            double nSamples = LengthToSamplesConversion(arr[newRange - 1]);
+            double nSamples = LengthToSamplesConversion(rangeDistances[newRange - 1]);
 
             // Same layout as the slider: 5% of the span before Cursor1 and the full span after,
             // clamped to [minX, maxX].
@@ -1170,19 +1160,18 @@ namespace TrackerView
             }
             _otdrFile.xMin = xi;
             _otdrFile.xMax = xf;
-            int distance = (int)_otdrFile.xMax - (int)_otdrFile.xMin;
             SampleAxis.AnimatedVisibleRange = new DoubleRange(_otdrFile.xMin, _otdrFile.xMax);
             setTickMarkRange(true);
         }
 
-        public void IncrementHorizontalPosition(bool leftRight)
+        public void IncrementHorizontalPosition(bool moveRight)
         {
             SetModified();
 
             uint xi;
             uint xf;
             DoubleRange range = (DoubleRange)SampleAxis.VisibleRange;
-            if (leftRight)
+            if (moveRight)
             {
                 // Steps one fifth of the visible span. A window of 2000..3000 moves to 2200..3200.
                 // Near an edge it is pinned to the edge with its width kept.
@@ -1579,8 +1568,7 @@ namespace TrackerView
             // 9 of the 10 row stars and the zooms shrink to colored label strips.
             if (!HideZoomActive)
             {
-                string temp = this.FindResource("ShowZoomLabel") as string;
-                TopHideZoom.Content = temp;
+                TopHideZoom.Content = this.FindResource("ShowZoomLabel") as string;
 
                 Zoom1MinimizedView.Visibility = Visibility.Visible;
                 Zoom2MinimizedView.Visibility = Visibility.Visible;
@@ -1608,8 +1596,7 @@ namespace TrackerView
             }
             else
             {
-                string temp = this.FindResource("HideZoomLabel") as string;
-                TopHideZoom.Content = temp;
+                TopHideZoom.Content = this.FindResource("HideZoomLabel") as string;
 
                 Zoom1MinimizedView.Visibility = Visibility.Hidden;
                 Zoom2MinimizedView.Visibility = Visibility.Hidden;
@@ -1734,17 +1721,14 @@ namespace TrackerView
             }
             else if (TopMenuSelection == TopVOP)
             {
-                // Default format for displaying the IOR value.
-                string formatString = this.FindResource("FormatText") as string;
-
-                Image Carr2 = new Image();
-                Carr2.Source = (ImageSource)this.FindResource("arrow_black_down_source");
-                Image Larr2 = new Image();
-                Larr2.Source = (ImageSource)this.FindResource("arrow_black_up_source");
+                Image imageDown = new Image();
+                imageDown.Source = (ImageSource)this.FindResource("arrow_black_down_source");
+                Image imageUp = new Image();
+                imageUp.Source = (ImageSource)this.FindResource("arrow_black_up_source");
 
 
-                Sub4.Content = Carr2;
-                Sub5.Content = Larr2;
+                Sub4.Content = imageDown;
+                Sub5.Content = imageUp;
 
             }
         }
@@ -1760,38 +1744,37 @@ namespace TrackerView
 
         public void updateZoomLabels()
         {
-            string distanceFt;
-            string distanceMeters;
+            string cursor2Text;
+            string cursor3Text;
 
             // Both distances are measured from Cursor1, so Cursor1 is always the zero point.
-            // Despite the names, the first value is the Cursor2 distance and the second the
-            // Cursor3 distance. Both start in metres and become feet only in the branch below.
-            double distance_Ft = ((double)_otdrFile.FileSettings.Cursor2 - _otdrFile.FileSettings.Cursor1) * _otdrFile.FileSettings.SampleResolution * 3e8 / _otdrFile.FileSettings.IOR / 2e9;
-            double distance_Meters = ((double)_otdrFile.FileSettings.Cursor3 - _otdrFile.FileSettings.Cursor1) * _otdrFile.FileSettings.SampleResolution * 3e8 / _otdrFile.FileSettings.IOR / 2e9;
+            // Both start in metres and become feet only in the branch below.
+            double cursor2Distance = ((double)_otdrFile.FileSettings.Cursor2 - _otdrFile.FileSettings.Cursor1) * _otdrFile.FileSettings.SampleResolution * 3e8 / _otdrFile.FileSettings.IOR / 2e9;
+            double cursor3Distance = ((double)_otdrFile.FileSettings.Cursor3 - _otdrFile.FileSettings.Cursor1) * _otdrFile.FileSettings.SampleResolution * 3e8 / _otdrFile.FileSettings.IOR / 2e9;
 
             // The ruler origin is Cursor1, so it is redrawn here every time the labels change.
             setTickMarkRange(false);
             if (!CurrentUnits)
             {
-                distance_Ft *= 3.28084;
-                distance_Meters *= 3.28084;
+                cursor2Distance *= 3.28084;
+                cursor3Distance *= 3.28084;
                 Zoom1DistanceLabel.Text = "0ft";
-                distanceFt = string.Format("{0:0.#}ft", distance_Ft);
-                distanceMeters = string.Format("{0:0.#}ft", distance_Meters);
+                cursor2Text = string.Format("{0:0.#}ft", cursor2Distance);
+                cursor3Text = string.Format("{0:0.#}ft", cursor3Distance);
             }
             else
             {
-                distanceFt = string.Format("{0:0.#}m", distance_Ft);
-                distanceMeters = string.Format("{0:0.#}m", distance_Meters);
+                cursor2Text = string.Format("{0:0.#}m", cursor2Distance);
+                cursor3Text = string.Format("{0:0.#}m", cursor3Distance);
                 Zoom1DistanceLabel.Text = "0m";
             }
 
             Zoom1Distance_Minimized.Text = Zoom1DistanceLabel.Text;
-            Zoom2Distance_Minimized.Text = distanceFt;
-            Zoom3Distance_Minimized.Text = distanceMeters;
+            Zoom2Distance_Minimized.Text = cursor2Text;
+            Zoom3Distance_Minimized.Text = cursor3Text;
 
-            Zoom2DistanceLabel.Text = distanceFt;
-            Zoom3DistanceLabel.Text = distanceMeters;
+            Zoom2DistanceLabel.Text = cursor2Text;
+            Zoom3DistanceLabel.Text = cursor3Text;
 
             // Update dB/high level values.
             string dB2String = string.Format("{0:0.###}dB", _otdrFile.MovingAverageWaveform[_otdrFile.FileSettings.Cursor2]);
@@ -1882,13 +1865,13 @@ namespace TrackerView
             PrintLayout_ZoomHidden myLayout = new PrintLayout_ZoomHidden();
 
             // Grab/list all the images to put on the print layout.
-            BitmapSource TopWaveform = this.TopWaveform.ExportToBitmapSource();
-            BitmapSource Zoom1Waveform = this.Zoom1Waveform.ExportToBitmapSource();
-            BitmapSource Zoom2Waveform = this.Zoom2Waveform.ExportToBitmapSource();
-            BitmapSource Zoom3Waveform = this.Zoom3Waveform.ExportToBitmapSource();
+            BitmapSource topImage = this.TopWaveform.ExportToBitmapSource();
+            BitmapSource zoom1Image = this.Zoom1Waveform.ExportToBitmapSource();
+            BitmapSource zoom2Image = this.Zoom2Waveform.ExportToBitmapSource();
+            BitmapSource zoom3Image = this.Zoom3Waveform.ExportToBitmapSource();
 
 
-            myLayout.Image_TopWaveform.Source = TopWaveform;
+            myLayout.Image_TopWaveform.Source = topImage;
 
 
             myLayout.Zoom1Distance.Text = Zoom1DistanceLabel.Text;
@@ -1903,9 +1886,8 @@ namespace TrackerView
             myLayout.FileNameLabel.Text = (this.FindResource("FileNameText") as string) + ": " + System.IO.Path.GetFileName(_otdrFile.filepath);
             myLayout.PulseLabel.Text = (this.FindResource("PulseLabel") as string) + string.Format(": {0} ns", _otdrFile.FileSettings.PulseWidth);
 
-            int intTemp2 = TrackerView.Properties.Settings.Default.VOPFormat;
-            // Prints the IOR as the IoR button shows it. The VOPFormat setting read above is for
-            // a velocity of propagation and is not applied to an index.
+            // Prints the IOR as the IoR button shows it. The VOPFormat setting is for a velocity of
+            // propagation and is not applied to an index.
             myLayout.VOPLabel.Text = string.Format("IOR: {0:0.00}", _otdrFile.FileSettings.IOR);
 
             myLayout.VGainLabel.Text = (this.FindResource("VGainLabel") as string) + ": " + TopVGainL2.Text;
@@ -1925,21 +1907,20 @@ namespace TrackerView
             PrintLayout myLayout = new PrintLayout();
 
             // Grab/list all the images to put on the print layout.
-            BitmapSource TopWaveform = this.TopWaveform.ExportToBitmapSource();
-            BitmapSource Zoom1Waveform = this.Zoom1Waveform.ExportToBitmapSource();
-            BitmapSource Zoom2Waveform = this.Zoom2Waveform.ExportToBitmapSource();
-            BitmapSource Zoom3Waveform = this.Zoom3Waveform.ExportToBitmapSource();
+            BitmapSource topImage = this.TopWaveform.ExportToBitmapSource();
+            BitmapSource zoom1Image = this.Zoom1Waveform.ExportToBitmapSource();
+            BitmapSource zoom2Image = this.Zoom2Waveform.ExportToBitmapSource();
+            BitmapSource zoom3Image = this.Zoom3Waveform.ExportToBitmapSource();
 
-            myLayout.Image_TopWaveform.Source = TopWaveform;
-            myLayout.Image_Zoom1.Source = Zoom1Waveform;
-            myLayout.Image_Zoom2.Source = Zoom2Waveform;
-            myLayout.Image_Zoom3.Source = Zoom3Waveform;
+            myLayout.Image_TopWaveform.Source = topImage;
+            myLayout.Image_Zoom1.Source = zoom1Image;
+            myLayout.Image_Zoom2.Source = zoom2Image;
+            myLayout.Image_Zoom3.Source = zoom3Image;
 
             myLayout.FileInfoLabel.Text = this.FindResource("FileInfoText") as string;
             myLayout.FileNameLabel.Text = (this.FindResource("FileNameText") as string) + " " + System.IO.Path.GetFileName(_otdrFile.filepath);
             myLayout.PulseLabel.Text = (this.FindResource("PulseLabel") as string) + string.Format(": {0} ns", _otdrFile.FileSettings.PulseWidth);
 
-            int intTemp2 = TrackerView.Properties.Settings.Default.VOPFormat;
             myLayout.VOPLabel.Text = string.Format("IOR: {0:0.00}", _otdrFile.FileSettings.IOR);
 
             myLayout.VGainLabel.Text = (this.FindResource("VGainLabel") as string) + ": " + TopVGainL2.Text;
@@ -2090,7 +2071,7 @@ namespace TrackerView
             // Both sizes come from TopPulse's width, and the bottom thresholds are 50 px higher,
             // so the smaller bottom size usually wins. At 120 px the top gives 14 and the bottom
             // gives 10, so 10 is used.
-            int fontSize = (int)Math.Min(Tsize, Bsize);       //prefer top font size, but limit to bottom font size
+            int fontSize = Math.Min(Tsize, Bsize);       //prefer top font size, but limit to bottom font size
             Zoom1DistanceLabel.FontSize = fontSize;
             Zoom2DistanceLabel.FontSize = fontSize;
             Zoom3DistanceLabel.FontSize = fontSize;

@@ -139,7 +139,7 @@ namespace TrackerView.Tests
             UInt32[] samples = Enumerable.Range(0, 290).Select(i => i == 3 ? 1010u : i == 260 ? 110u : i == 270 ? 5u : i < 129 ? 100u : 10u).ToArray();
             File.WriteAllLines(path, new[] { "300" }.Concat(samples.Select(s => s.ToString())));
 
-            // The same steps as OTDRFileView.loadFromTDRFile's .csv branch.
+            // The same steps as OTDRFileView.loadFromOTDRFile's .csv branch.
             OTDRFile csv = new OTDRFile();
             csv.filepath = path;
             csv.RawWaveform = new UInt32[UInt32.Parse(File.ReadLines(csv.filepath).First())];
