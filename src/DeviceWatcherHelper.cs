@@ -77,7 +77,7 @@ namespace TrackerView
         private volatile bool receivedFileComments = false;
         private volatile bool receivedWaveform = false;
         private byte waveformToDownload = 0;
-        int hardwareInfoPacketCount = 4;
+        int hardwareInfoPacketIndex = 4;
 
         public DeviceWatcherHelper(ObservableCollection<DeviceInformation> resultCollection, Dispatcher dispatcher)
         {
@@ -313,15 +313,15 @@ namespace TrackerView
 
         public async Task<bool> GetHardwareInfo()
         {
-            byte[] readyForNextPacket = new byte[2];
-            readyForNextPacket[0] = 180;
-            readyForNextPacket[1] = 254;
+            byte[] hardwareInfoRequest = new byte[2];
+            hardwareInfoRequest[0] = 180;
+            hardwareInfoRequest[1] = 254;
             foreach (var c in activeDevice.characteristics)
             {
                 if (c.Uuid.ToString().Equals(TrackerChar_RequestMissingPacket))
                 {
                     this.receivedHardwareInfo = false;
-                    GattCommunicationStatus status = await c.WriteValueAsync(readyForNextPacket.AsBuffer());
+                    GattCommunicationStatus status = await c.WriteValueAsync(hardwareInfoRequest.AsBuffer());
                     if (status == GattCommunicationStatus.Success)
                     {
                         while (!this.receivedHardwareInfo) { }
@@ -542,16 +542,16 @@ namespace TrackerView
                         this.activeDevice.tdrFile.xMax = (int)(this.activeDevice.tdrFile.Cursor1x + 478.7265872778409);
                         this.receivedExtendedFileInfo = true;
                     }
-                    else if (packetNumber == 65200 + hardwareInfoPacketCount)
+                    else if (packetNumber == 65200 + hardwareInfoPacketIndex)
                     {
                         for (int packetByteCounter = 0; packetByteCounter < 18; packetByteCounter++)
                         {
-                            this.activeDevice.InstrumentHardwareInfo[18 * hardwareInfoPacketCount + packetByteCounter] = packetBytes[packetByteCounter + 2];
+                            this.activeDevice.InstrumentHardwareInfo[18 * hardwareInfoPacketIndex + packetByteCounter] = packetBytes[packetByteCounter + 2];
                         }
                         int instrumentType = 0; 
-                        if (this.activeDevice.tdrFile.SerialNumber[0]=='T' && this.activeDevice.tdrFile.SerialNumber[1] == 'T') instrumentType = 3;
-                        else if (this.activeDevice.tdrFile.SerialNumber[0] == 'T') instrumentType = 1;
-                        else if (this.activeDevice.tdrFile.SerialNumber[0] == 'J') instrumentType = 2;
+                        if (this.activeDevice.tdrFile.SerialNumber[0]=='T' && this.activeDevice.tdrFile.SerialNumber[1] == 'T') instrumentType = (int)TDRFile.InstrumentTypeEnum.InstrumentType_TeleTracker;
+                        else if (this.activeDevice.tdrFile.SerialNumber[0] == 'T') instrumentType = (int)TDRFile.InstrumentTypeEnum.InstrumentType_Tracker;
+                        else if (this.activeDevice.tdrFile.SerialNumber[0] == 'J') instrumentType = (int)TDRFile.InstrumentTypeEnum.InstrumentType_Jr;
                         this.activeDevice.IHardware.parseAvailablePulsesPacket(this.activeDevice.InstrumentHardwareInfo,instrumentType);
                         this.receivedHardwareInfo = true;
                     }
@@ -564,7 +564,7 @@ namespace TrackerView
             if (transferingWaveform)
             {
                 int packetIndex = 0;
-                int missingLastPacket = 0;
+                int lastPacketIndex = 0;
                 List<int> missingPackets = new List<int>();
                 int sampleCount = activeDevice.tdrFile.waveformSamples.GetLength(1);
                 foreach (byte[] packet in activeDevice.WaveformPackets)
@@ -586,15 +586,15 @@ namespace TrackerView
                     }
                     packetIndex = receivedIndex;
 
-                    if (missingLastPacket != packetIndex - 1 && packetIndex != 0 && packetIndex > missingLastPacket)
+                    if (lastPacketIndex != packetIndex - 1 && packetIndex != 0 && packetIndex > lastPacketIndex)
                     {
-                        while(missingLastPacket != packetIndex)
+                        while(lastPacketIndex != packetIndex)
                         {
-                            missingLastPacket++;
-                            missingPackets.Add(missingLastPacket);
+                            lastPacketIndex++;
+                            missingPackets.Add(lastPacketIndex);
                         }
                     }
-                    missingLastPacket = packetIndex;
+                    lastPacketIndex = packetIndex;
                     if (BitConverter.IsLittleEndian){
                         for (int i = 0; i < 9; i++)
                         {
@@ -614,7 +614,7 @@ namespace TrackerView
                     activeDevice.tdrFile.waveformSamples[activeDevice.currentPulse, j] = activeDevice.tdrFile.waveformSamples[activeDevice.currentPulse, 1500];
                 }
                 int lastIndex = 1500 + packetIndex * 9 + 8;
-                for (int k = lastIndex + 1; k < 65536; k++) {
+                for (int k = lastIndex + 1; k < sampleCount; k++) {
                     activeDevice.tdrFile.waveformSamples[activeDevice.currentPulse, k] = activeDevice.tdrFile.waveformSamples[activeDevice.currentPulse, lastIndex];
                 }
                 transferingWaveform = false;
@@ -625,10 +625,10 @@ namespace TrackerView
             {
                 for(int i=0;i < activeDevice.FileNames.Count; i++)
                 {
-                    string numberOfRecords = activeDevice.FileNames[i].Substring(0, 12);
+                    string namePrefix = activeDevice.FileNames[i].Substring(0, 12);
                     string lotCode = activeDevice.FileNames[i].Substring(14, 2);
                     //split tdr file name
-                    activeDevice.FileNames[i] = numberOfRecords + lotCode;
+                    activeDevice.FileNames[i] = namePrefix + lotCode;
                     if (activeDevice.tdrFile.SerialNumber[0] == 'P')
                         activeDevice.FileNames[i] = activeDevice.FileNames[i] + " - ";
                 }

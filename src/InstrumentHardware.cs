@@ -43,7 +43,7 @@ namespace TrackerView
 
         /// <summary>
         /// Reads the pulse mask at bytes 72 to 75 of the hardware info. A 0 mask takes the default
-        /// of TDRFile.parseAvailablePulses for the type (3 TeleTracker, 1 Tracker, 2 Jr, else Pro).
+        /// of TDRFile.parseAvailablePulses for the type.
         /// </summary>
         public UInt32 parseAvailablePulsesPacket(byte[] info, int instrumentType)
         {
@@ -51,11 +51,11 @@ namespace TrackerView
 
             if (AvailablePulseWidth == 0)
             {
-                if (instrumentType == 3)
+                if (instrumentType == (int)TDRFile.InstrumentTypeEnum.InstrumentType_TeleTracker)
                     AvailablePulseWidth = 1880;
-                else if (instrumentType == 1)
+                else if (instrumentType == (int)TDRFile.InstrumentTypeEnum.InstrumentType_Tracker)
                     AvailablePulseWidth = 24;
-                else if (instrumentType == 2)
+                else if (instrumentType == (int)TDRFile.InstrumentTypeEnum.InstrumentType_Jr)
                     AvailablePulseWidth = 8;
                 else
                     AvailablePulseWidth = 504;
@@ -133,13 +133,13 @@ namespace TrackerView
             return (UInt16)((value & 0xFF) << 8 | (value >> 8));
         }
 
-        // The serial prefix gives the type as DeviceWatcherHelper reads it: "TT" 3, "T" 1, "J" 2, else 0.
+        // The serial prefix gives the type as DeviceWatcherHelper reads it: "TT", "T", "J", else Pro.
         private int instrumentTypeFromSerial()
         {
-            if (serialNumber.StartsWith("TT")) return 3;
-            if (serialNumber.StartsWith("T")) return 1;
-            if (serialNumber.StartsWith("J")) return 2;
-            return 0;
+            if (serialNumber.StartsWith("TT")) return (int)TDRFile.InstrumentTypeEnum.InstrumentType_TeleTracker;
+            if (serialNumber.StartsWith("T")) return (int)TDRFile.InstrumentTypeEnum.InstrumentType_Tracker;
+            if (serialNumber.StartsWith("J")) return (int)TDRFile.InstrumentTypeEnum.InstrumentType_Jr;
+            return (int)TDRFile.InstrumentTypeEnum.InstrumentType_Pro;
         }
     }
 }

@@ -62,8 +62,7 @@ namespace TrackerView
             if (device == null)
                 return false;
             interfaces = device.Interfaces[0];
-            USBPipeCollection deviceInterface = interfaces.Pipes;
-            foreach (USBPipe pipe in deviceInterface)
+            foreach (USBPipe pipe in interfaces.Pipes)
             {
                 if (pipe.Address == 0x81)
                 {
@@ -134,11 +133,11 @@ namespace TrackerView
                 int retVal = BulkIn.Read(serialBuffer);
                 if (retVal == 8)
                 {
-                    uint fileLength = BitConverter.ToUInt32(serialBuffer, 0);
+                    uint serialLength = BitConverter.ToUInt32(serialBuffer, 0);
                     //Uint32 delimted by Serial Number
-                    if (fileLength == 0 || fileLength > int.MaxValue)
+                    if (serialLength == 0 || serialLength > int.MaxValue)
                         return false;
-                    Byte[] serialNumberBuffer = new Byte[(int)fileLength];
+                    Byte[] serialNumberBuffer = new Byte[(int)serialLength];
                     retVal = BulkIn.Read(serialNumberBuffer);
                     if (serialNumberBuffer[0] < 1 || serialNumberBuffer[0] > serialNumberBuffer.Length)
                         return false;
@@ -325,9 +324,9 @@ namespace TrackerView
                     int retVal = BulkIn.Read(transferBuffer);
                     if (retVal == 256)
                     {
-                        InstrumentHardware swarePackage = new InstrumentHardware();
-                        swarePackage.parseByteBufferData(transferBuffer);
-                        return swarePackage;
+                        InstrumentHardware hardware = new InstrumentHardware();
+                        hardware.parseByteBufferData(transferBuffer);
+                        return hardware;
                     }
                     return null;
                 }
@@ -357,9 +356,9 @@ namespace TrackerView
             byte[] buffer = new Byte[5];
             int localTransferLength = 4096;
             buffer[0] = UFTP_COMMAND_WRITE;
-            int lenlenght = transferFileBuffer.Length;
-            int modLength = lenlenght % localTransferLength;
-            byte[] lenbyte = BitConverter.GetBytes(lenlenght);
+            int fileLength = transferFileBuffer.Length;
+            int modLength = fileLength % localTransferLength;
+            byte[] lenbyte = BitConverter.GetBytes(fileLength);
             int numTransfers = transferFileBuffer.Length / localTransferLength;
             int offset = 0;
 
@@ -435,14 +434,14 @@ namespace TrackerView
                 int retVal = BulkIn.Read(serialBuffer);
                 if (retVal == 8)
                 {
-                    uint fileLength = BitConverter.ToUInt32(serialBuffer, 0);
+                    uint serialLength = BitConverter.ToUInt32(serialBuffer, 0);
                     //Uint32 delimted by Serial Number
-                    if (fileLength == 0 || fileLength > int.MaxValue)
+                    if (serialLength == 0 || serialLength > int.MaxValue)
                         return false;
-                    Byte[] serialNumberBuffer = new Byte[(int)fileLength];
+                    Byte[] serialNumberBuffer = new Byte[(int)serialLength];
                     retVal = BulkIn.Read(serialNumberBuffer);
                     if (retVal != 0)
-                        instrumentSerialNumber = Encoding.ASCII.GetString(serialNumberBuffer, 1, (int)fileLength - 1);
+                        instrumentSerialNumber = Encoding.ASCII.GetString(serialNumberBuffer, 1, (int)serialLength - 1);
                     else
                         returnValue = false;
                 }
@@ -460,12 +459,12 @@ namespace TrackerView
             returnValue = UFTP_Send_Command(buffer);
             if (returnValue)
             {
-                Byte[] serialBuffer = new Byte[8];
-                int retVal = BulkIn.Read(serialBuffer);
+                Byte[] headerBuffer = new Byte[8];
+                int retVal = BulkIn.Read(headerBuffer);
                 if (retVal == 8)
                 {
-                    uint totalLength = BitConverter.ToUInt32(serialBuffer, 0);
-                    uint numberOfComments = BitConverter.ToUInt32(serialBuffer, 4);
+                    uint totalLength = BitConverter.ToUInt32(headerBuffer, 0);
+                    uint numberOfComments = BitConverter.ToUInt32(headerBuffer, 4);
                     uint chunkLength = totalLength / 60;
                     if (totalLength > int.MaxValue || (numberOfComments > 0 && (chunkLength == 0 || numberOfComments > totalLength / chunkLength)))
                         return false;

@@ -171,10 +171,10 @@ namespace TrackerView
 
             using (XmlReader reader = XmlReader.Create(stream, readerSettings))
             {
-                bool keepGoing = false;
-                // The loop ends only when the document runs out, because keepGoing is never set
+                bool finished = false;
+                // The loop ends only when the document runs out, because finished is never set
                 // inside it.
-                while ((reader.Read()) && keepGoing == false)
+                while ((reader.Read()) && finished == false)
                 {
                     if (reader.IsStartElement())
                     {
@@ -219,14 +219,14 @@ namespace TrackerView
                                 cursor = 0;
                                 break;
                             case XML_VGain:
-                                int localTemp = Int32.Parse(reader.ReadString());
+                                int gain = Int32.Parse(reader.ReadString());
                                 // Clamps the gain into the enum range of 2 to 128. For example, 0
                                 // becomes 2 and 500 becomes 128. In-range values are kept even if
                                 // they are not powers of two.
-                                if (localTemp <= 2)
+                                if (gain <= (int)vGainType.vGain1x4x)
                                     vGain = (int)vGainType.vGain1x4x;
-                                else if (localTemp <= 128)
-                                    vGain = localTemp;
+                                else if (gain <= (int)vGainType.vGain64x256x)
+                                    vGain = gain;
                                 else
                                     vGain = (int)vGainType.vGain64x256x;
                                 break;
@@ -237,15 +237,15 @@ namespace TrackerView
                                 filterLevel = Int32.Parse(reader.ReadString());
                                 break;
                             case XML_VOP:
-                                string localStr = reader.ReadString();
+                                string vopText = reader.ReadString();
 
                                 // Files written under a comma-decimal culture store "0,67".
                                 // Swapping the comma for a point lets the en-US parse read it as
                                 // 0.67.
-                                if (localStr.Contains(","))
-                                    localStr = localStr.Replace(",", ".");                          // remove comma from after the 0
+                                if (vopText.Contains(","))
+                                    vopText = vopText.Replace(",", ".");                          // remove comma from after the 0
 
-                                VOP = Convert.ToDouble(localStr, new CultureInfo("en-US"));
+                                VOP = Convert.ToDouble(vopText, new CultureInfo("en-US"));
                                 break;
                             case XML_CurrentPulse:
                                 currentPulse = Int32.Parse(reader.ReadString());
@@ -275,14 +275,14 @@ namespace TrackerView
                                 PowerFilter = Int32.Parse(reader.ReadString());
                                 break;
                             case XML_AvailPW:
-                                string temp = reader.ReadString();
+                                string maskText = reader.ReadString();
                                 // Positive values up to 4294967295 parse as unsigned. Negative
                                 // values are parsed as Int32 and cast, which keeps the bit
                                 // pattern, so "-1" becomes 0xFFFFFFFF.
-                                if (Int64.Parse(temp) > 0)
-                                    AvailablePulseWidth = UInt32.Parse(temp);
+                                if (Int64.Parse(maskText) > 0)
+                                    AvailablePulseWidth = UInt32.Parse(maskText);
                                 else
-                                    AvailablePulseWidth = (UInt32)Int32.Parse(temp);
+                                    AvailablePulseWidth = (UInt32)Int32.Parse(maskText);
                                 break;
                             case XML_IFDCount:
                                 IFD_Event_Count = Int32.Parse(reader.ReadString());
@@ -338,11 +338,11 @@ namespace TrackerView
             {
                 // "TT" must be tested before the single 'T' case, or TeleTracker serials would
                 // become Tracker.
-                if (SerialNumber.StartsWith("TT") && InstrumentType != 3)
+                if (SerialNumber.StartsWith("TT") && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_TeleTracker)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_TeleTracker;
-                else if (SerialNumber.StartsWith("TP") && InstrumentType != 4)
+                else if (SerialNumber.StartsWith("TP") && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_TeleTrackerPro)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_TeleTrackerPro;
-                else if (SerialNumber.StartsWith("T") && InstrumentType != 1)
+                else if (SerialNumber.StartsWith("T") && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Tracker)
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_Tracker;
                 else if (SerialNumber.StartsWith("P") && (InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro && InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro_V2 || InstrumentType != (int)InstrumentTypeEnum.InstrumentType_Pro_V3))
                     InstrumentType = (int)InstrumentTypeEnum.InstrumentType_Pro;
@@ -521,7 +521,7 @@ namespace TrackerView
                     for (int wave = 0; wave < numberOfPulseWidths; wave++)
                     {
                         writer.WriteStartElement(XML_b64Waveform);
-                            writer.WriteAttributeString(XML_name, (string)name[wave]);
+                            writer.WriteAttributeString(XML_name, name[wave]);
                             writer.WriteString(String.Format("{0}", encodeWaveformToBase64String(wave, waveformSamples)));
                             writer.WriteEndElement();
                     }
@@ -564,13 +564,13 @@ namespace TrackerView
                     if ((AvailablePulseWidth & (1 << i)) != 0) numberOfPulseWidths++;
                 }
             }
-            else if (InstrumentType == 2)
+            else if (InstrumentType == (int)InstrumentTypeEnum.InstrumentType_Jr)
             {
                 numberOfPulseWidths = 1;
                 // 8 is bit 3 alone, giving only 5 ns. 24 is bits 3 and 4, giving 5 and 20 ns.
                 AvailablePulseWidth = 8;
             }
-            else if (InstrumentType == 1)
+            else if (InstrumentType == (int)InstrumentTypeEnum.InstrumentType_Tracker)
             {
                 numberOfPulseWidths = 2;
                 AvailablePulseWidth = 24;

@@ -57,15 +57,15 @@ namespace TrackerView
                 // Stopping first keeps later ticks from opening the device again while it is in
                 // use or the prompt is shown.
                 timerManager.StopTimer();
-                InstrumentHardware temp = m_USBDevice.UFTP_Get_Hardware_Info();
-                if (temp == null)
+                InstrumentHardware hardware = m_USBDevice.UFTP_Get_Hardware_Info();
+                if (hardware == null)
                 {
                     if (m_USBDevice != null)
                         m_USBDevice.closeUSBDevice();
                     return;
                 }
 
-                if (temp.CheckForUpdate())
+                if (hardware.CheckForUpdate())
                 {
                     // The device is closed before the blocking prompt so it is not held open while
                     // waiting for the user.
@@ -81,8 +81,8 @@ namespace TrackerView
                         // start the update wizard on the main thread
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            InstrumentUpdater p = new InstrumentUpdater();
-                            p.Show();
+                            InstrumentUpdater updater = new InstrumentUpdater();
+                            updater.Show();
                         });
                     }
                 }
