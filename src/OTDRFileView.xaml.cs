@@ -390,20 +390,7 @@ namespace TrackerView
             // Set the Zoom Waveform ranges
             setZoomWaveformRanges();
 
-            // Inverse of the slider mapping in RangeSliderValueChanged, which turns a value v into
-            // a span of 131072^(v/131072)*175+100 samples. Solving for v gives
-            // log((span-100)/175)/log(131072)*131072. A span of 63457 samples gives v ≈ 65536. A
-            // span of 275 gives v = 0.
-            double sliderValue = (Math.Log(((double)_otdrFile.xMax - _otdrFile.xMin - 100) / 175)) / Math.Log(131072) * 65536 * 2;
-
-            // A span of 275 samples or less makes the logarithm argument 1 or less. At exactly
-            // zero inside the log the result is negative infinity, and below zero (a span under
-            // 100) it is NaN, so these are pinned to the slider ends instead of being assigned.
-            if (sliderValue == double.NegativeInfinity || double.IsNaN(sliderValue))
-                RangeSlider.Value = RangeSlider.Minimum;
-            else if (sliderValue == double.PositiveInfinity)
-                RangeSlider.Value = RangeSlider.Maximum;
-            else RangeSlider.Value = sliderValue;
+            setRangeSliderFromSpan();
 
             updateZoomLabels();
 
@@ -1984,12 +1971,30 @@ namespace TrackerView
             // The slider follows the restored span without moving the view, as the load sets it;
             // the open menu is chosen again so that its highlight follows the restored gain.
             RangeBarUpdate = false;
-            RangeSlider.Value = Math.Max(RangeSlider.Minimum, Math.Log((_otdrFile.xMax - _otdrFile.xMin - 100) / 175) / Math.Log(131072) * 65536 * 2);
+            setRangeSliderFromSpan();
             RangeBarUpdate = true;
             OnTopMenuButton(TopMenuSelection, null);
 
             // Otherwise closing would offer to save the state just restored.
             ((OTDRFileViewModel)DataContext).IsModified = false;
+        }
+
+        private void setRangeSliderFromSpan()
+        {
+            // Inverse of the slider mapping in RangeSliderValueChanged, which turns a value v into
+            // a span of 131072^(v/131072)*175+100 samples. Solving for v gives
+            // log((span-100)/175)/log(131072)*131072. A span of 63457 samples gives v ≈ 65536. A
+            // span of 275 gives v = 0.
+            double sliderValue = (Math.Log(((double)_otdrFile.xMax - _otdrFile.xMin - 100) / 175)) / Math.Log(131072) * 65536 * 2;
+
+            // A span of 275 samples or less makes the logarithm argument 1 or less. At exactly
+            // zero inside the log the result is negative infinity, and below zero (a span under
+            // 100) it is NaN, so these are pinned to the slider ends instead of being assigned.
+            if (sliderValue == double.NegativeInfinity || double.IsNaN(sliderValue))
+                RangeSlider.Value = RangeSlider.Minimum;
+            else if (sliderValue == double.PositiveInfinity)
+                RangeSlider.Value = RangeSlider.Maximum;
+            else RangeSlider.Value = sliderValue;
         }
 
         private void OnOTDRFileView_SizeChanged(object sender, RoutedEventArgs e)
