@@ -21,9 +21,9 @@ namespace TrackerView
 
         private ObservableCollection<DeviceInformation> instruments = new ObservableCollection<DeviceInformation>();
         private DeviceWatcherHelper watcherHelper;
-        private Action<TDRFile, string> traceDownloaded;
+        private Action<TDRFile> traceDownloaded;
 
-        public BluetoothDownloadWindow(Action<TDRFile, string> traceDownloaded)
+        public BluetoothDownloadWindow(Action<TDRFile> traceDownloaded)
         {
             InitializeComponent();
             this.traceDownloaded = traceDownloaded;
@@ -109,7 +109,7 @@ namespace TrackerView
             tdrFile.Comments = device.Comments[cell].TrimEnd('\0', ' ');
             // The instrument's name for the trace, as its tab shows it, names the print job.
             tdrFile.filepath = device.FileNames[cell];
-            traceDownloaded(tdrFile, device.FileNames[cell]);
+            traceDownloaded(tdrFile);
             // The device's tdrFile is now the document's, so this window is done.
             Close();
         }

@@ -10,8 +10,8 @@ namespace TrackerView
         // document, which has no file until Save As.
         private void OnDownloadBluetooth(object sender, RoutedEventArgs e)
         {
-            BluetoothDownloadWindow window = new BluetoothDownloadWindow((tdrFile, name) =>
-                addDocument(new TDRFileViewModel { Text = name, vm_TDRFile = tdrFile, IsModified = true }));
+            BluetoothDownloadWindow window = new BluetoothDownloadWindow(tdrFile =>
+                addDocument(new TDRFileViewModel { Text = tdrFile.filepath, vm_TDRFile = tdrFile, IsModified = true }));
             window.Owner = this;
             window.Show();
         }
